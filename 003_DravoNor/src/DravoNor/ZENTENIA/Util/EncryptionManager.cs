@@ -3,7 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
-using Util.LogWriter;
+using DravoNor.ZENTENIA.Util;
 
 namespace DravoNor.ZENTENIA.Util
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Util.LogWriter;
+using DravoNor.ZENTENIA.Util;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Forms;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Forms.Template;
