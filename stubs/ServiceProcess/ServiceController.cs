@@ -3,7 +3,6 @@
 // by the environment variable DRAVONOR_SERVICES_DIR; the file's first line is its status
 // (Stopped, Running, ...). Creating such a file registers a service.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
