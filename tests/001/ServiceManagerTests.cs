@@ -1,8 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 using DravoNor.ZENTENIA.ConfigurationTool.Utility;
-using DravoNor.ZENTENIA.Util;
 using Xunit;
 
 namespace DravoNor.Tests.ConfigurationTool
@@ -47,7 +47,9 @@ namespace DravoNor.Tests.ConfigurationTool
             ServiceManager.StartService("NoSuchService");
             ServiceManager.StopService("NoSuchService");
 
-            var log = File.ReadAllText(LogWriter.LogFilePath);
+            // LogWriter はテストのプロセス名の .log を実行フォルダの Log に書く
+            var logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+            var log = string.Concat(Directory.GetFiles(logDir, "*.log").Select(File.ReadAllText));
             Assert.Contains("WARN", log);
             Assert.Contains("NoSuchService", log);
         }
