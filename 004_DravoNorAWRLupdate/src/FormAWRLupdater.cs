@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using Properties = DravoNor.Properties.Resources;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.Collections.Generic;
@@ -14,6 +13,7 @@ using System.ServiceProcess;
 
 namespace DravoNor.AWRLupdate
 {
+    using Properties = DravoNor.Properties.Resources;
     public partial class FormAWRLupdater : Form
     {
         // 削除対象外ファイル
@@ -297,7 +297,7 @@ namespace DravoNor.AWRLupdate
                     Environment.Exit(1);
                 }
 
-                if (isSqlFile)
+                if (IsSqlFile())
                 {
                     // DBのSQLを修正するかの判定
                     isSqlFile = true;

@@ -389,7 +389,7 @@ namespace DravoNor.AWRLupdate.Utility
             try
             {
                 //ファイルの相対パスを取得
-                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_COMMON)).Replace(@"ProgramData\", "");
+                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_COMMON)).Replace(PATH_BASE_COMMON + Path.DirectorySeparatorChar, "");
                 //アップデート対象のファイルパスを取得
                 string sourcePath = Path.Combine(dataPath, filePath);
 
@@ -437,7 +437,7 @@ namespace DravoNor.AWRLupdate.Utility
             try
             {
                 //ファイルの相対パスを取得
-                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                 //アップデート対象のファイルパスを取得
                 string sourcePath = Path.Combine(installPath, filePath);
 
@@ -514,7 +514,7 @@ namespace DravoNor.AWRLupdate.Utility
                     if (File.Exists(filePath))
                     {
                         // ファイルの相対パスを取得
-                        string filePartPath = filePath.Substring(installPath.Length).TrimStart('\\');
+                        string filePartPath = filePath.Substring(installPath.Length).TrimStart(Path.DirectorySeparatorChar);
                         // バックアップファイルパスを取得
                         string destPath = Path.Combine(backupPath, PATH_BASE_PROGRAM, filePartPath);
 
@@ -972,7 +972,7 @@ namespace DravoNor.AWRLupdate.Utility
             try
             {
                 //ファイルの相対パスを取得
-                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_COMMON)).Replace(@"ProgramData\", "");
+                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_COMMON)).Replace(PATH_BASE_COMMON + Path.DirectorySeparatorChar, "");
                 //アップデート対象のファイルパスを取得
                 string destPath = Path.Combine(datapath, filePath);
 
@@ -1001,7 +1001,7 @@ namespace DravoNor.AWRLupdate.Utility
             try
             {
                 //ファイルの相対パスを取得
-                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                string filePath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                 //アップデート対象のファイルパスを取得
                 string destPath = Path.Combine(installPath, filePath);
 
@@ -1105,7 +1105,7 @@ namespace DravoNor.AWRLupdate.Utility
                     {
                         string installPath = RegistryManager.GetFormDataEntryInstallPath();
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         // The read-only flag is cleared first, because the copy with overwrite
@@ -1151,7 +1151,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string installPath = RegistryManager.GetWebRegistrationServiceInstallPath();
 
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
@@ -1193,7 +1193,7 @@ namespace DravoNor.AWRLupdate.Utility
                     {
                         string installPath = Path.Combine(RegistryManager.GetRecordDesignerInstallPath(), Resources.DirName_Designer);
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
@@ -1235,7 +1235,7 @@ namespace DravoNor.AWRLupdate.Utility
                     {
                         string installPath = Path.Combine(RegistryManager.GetRecordOperatorInstallPath(), Resources.DirName_Operator);
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
@@ -1272,7 +1272,7 @@ namespace DravoNor.AWRLupdate.Utility
                     {
                         string installPath = RegistryManager.GetPostgreSQLInstallPath(RegistryManager.REG_KEY_POSTGRESQL17);
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
@@ -1315,7 +1315,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string installPath = RegistryManager.GetInputServiceInstallPath();
 
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
@@ -1352,7 +1352,7 @@ namespace DravoNor.AWRLupdate.Utility
                     {
                         string installPath = RegistryManager.GetConfigurationToolInstallPath();
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
@@ -1389,7 +1389,7 @@ namespace DravoNor.AWRLupdate.Utility
                     {
                         string installPath = RegistryManager.GetDiagnosisToolInstallPath();
                         //ファイルの相対パスを取得
-                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(@"ProgramFiles\", "");
+                        string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
@@ -1623,7 +1623,7 @@ namespace DravoNor.AWRLupdate.Utility
                 foreach (string filePath in Directory.GetFiles(installPath, fileToDelete, SearchOption.AllDirectories))
                 {
                     // バックアップ先のファイルパスを取得
-                    string filePartPath = filePath.Substring(installPath.Length).TrimStart('\\');
+                    string filePartPath = filePath.Substring(installPath.Length).TrimStart(Path.DirectorySeparatorChar);
                     string destPath = Path.Combine(backupPath, PATH_BASE_PROGRAM, filePartPath);
 
                     //バックアップファイル処理

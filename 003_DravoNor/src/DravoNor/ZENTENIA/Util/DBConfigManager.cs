@@ -118,6 +118,36 @@ namespace DravoNor.ZENTENIA.Util
         }
 
         /// <summary>
+        /// 接続文字列からパスワードを取得する
+        /// </summary>
+        /// <param name="connectString">復号化された接続文字列</param>
+        /// <returns>パスワード(無い場合はnull)</returns>
+        internal static string GetConnectPassword(string connectString)
+        {
+            return getParamValue(connectString, PARAM_PASSWORD);
+        }
+
+        /// <summary>
+        /// 接続文字列からユーザー名を取得する
+        /// </summary>
+        /// <param name="connectString">復号化された接続文字列</param>
+        /// <returns>ユーザー名(無い場合はnull)</returns>
+        internal static string GetConnectUserName(string connectString)
+        {
+            return getParamValue(connectString, PARAM_USER);
+        }
+
+        /// <summary>
+        /// 接続文字列からサーバー名を取得する
+        /// </summary>
+        /// <param name="connectString">復号化された接続文字列</param>
+        /// <returns>サーバー名(無い場合はnull)</returns>
+        internal static string GetServerName(string connectString)
+        {
+            return getParamValue(connectString, PARAM_SERVER);
+        }
+
+        /// <summary>
         /// 接続文字列のサーバー値を更新する
         /// </summary>
         /// <param name="xmlFilePath">ファイルパス</param>
@@ -195,6 +225,37 @@ namespace DravoNor.ZENTENIA.Util
             }
 
             return connectionString;
+        }
+
+        /// <summary>
+        /// 接続文字列から指定したキーワードの値を取得
+        /// </summary>
+        /// <param name="connectString">接続文字列</param>
+        /// <param name="keyName">キーワード</param>
+        /// <returns>値(無い場合はnull)</returns>
+        private static string getParamValue(string connectString, string keyName)
+        {
+            LogWriter.Debug(contextId, MethodBase.GetCurrentMethod().DeclaringType.Name + "." + MethodBase.GetCurrentMethod().Name, userId, clientHostId,
+                 string.Format(Resources.M0010, pid));
+
+            try
+            {
+                string[] keywords = connectString.Split(SEPARATOR);
+                for (int j = 0; j < keywords.Length; j++)
+                {
+                    int index = keywords[j].IndexOf('=');
+                    if (!index.Equals(-1) && keywords[j].Substring(0, index) == keyName)
+                    {
+                        return keywords[j].Substring(index + 1);
+                    }
+                }
+                return null;
+            }
+            finally
+            {
+                LogWriter.Debug(contextId, MethodBase.GetCurrentMethod().DeclaringType.Name + "." + MethodBase.GetCurrentMethod().Name, userId, clientHostId,
+                 string.Format(Resources.M0011, pid));
+            }
         }
 
         /// <summary>

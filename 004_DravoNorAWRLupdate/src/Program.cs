@@ -1,0 +1,22 @@
+using System;
+using System.Windows.Forms;
+
+namespace DravoNor.AWRLupdate
+{
+    /// <summary>
+    /// リビジョン・パッチインストーラのエントリポイント
+    /// </summary>
+    static class Program
+    {
+        /// <summary>
+        /// アプリケーションのメイン エントリ ポイントです。
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new FormAWRLupdater());
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using DravoNor.Properties;
+
+namespace DravoNor.AWRLupdate.Utility
+{
+    /// <summary>
+    /// InstallContentsBridge モジュールで、システム環境の実施内容の定義ファイルを更新するクラス
+    /// モジュール（InstallContentsBridge.exe）はパッチと同じフォルダに置かれたときだけ実行する
+    /// </summary>
+    public class InstallContentsBridge
+    {
+        /// <summary>スレッドID</summary>
+        static int threadId = Thread.CurrentThread.ManagedThreadId;
+
+        /// <summary>モジュールのファイル名</summary>
+        private const string MODULE_NAME = "InstallContentsBridge.exe";
+
+        /// <summary>
+        /// 定義ファイルを更新する（モジュールが失敗したら例外）
+        /// </summary>
+        public void Run()
+        {
+            LogWriter.Debug(MethodBase.GetCurrentMethod().DeclaringType.Name + "." + MethodBase.GetCurrentMethod().Name, string.Format(Resources.M0010, threadId));
+            try
+            {
+                string module = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), MODULE_NAME);
+                if (!File.Exists(module))
+                {
+                    return;
+                }
+                using (Process p = new Process())
+                {
+                    p.StartInfo.FileName = module;
+                    p.StartInfo.UseShellExecute = false;
+                    p.StartInfo.CreateNoWindow = true;
+                    p.Start();
+                    p.WaitForExit();
+                    if (p.ExitCode != 0)
+                    {
+                        throw new InvalidOperationException($"{MODULE_NAME} ({p.ExitCode})");
+                    }
+                }
+            }
+            finally
+            {
+                LogWriter.Debug(MethodBase.GetCurrentMethod().DeclaringType.Name + "." + MethodBase.GetCurrentMethod().Name, string.Format(Resources.M0011, threadId));
+            }
+        }
+    }
+}
