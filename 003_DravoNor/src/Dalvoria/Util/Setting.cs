@@ -70,4 +70,28 @@ namespace Dalvoria.Util
         RESTORE = 9,
         SHOWDEFAULT = 10
     }
+
+    /// <summary>
+    /// Win32 の POINT 構造体
+    /// </summary>
+    [System.SerializableAttribute()]
+    [StructLayoutAttribute(LayoutKind.Sequential)]
+    public struct POINT
+    {
+        public int X;
+        public int Y;
+    }
+
+    /// <summary>
+    /// Win32 の RECT 構造体
+    /// </summary>
+    [System.SerializableAttribute()]
+    [StructLayoutAttribute(LayoutKind.Sequential)]
+    public struct RECT
+    {
+        public int Left;
+        public int Top;
+        public int Right;
+        public int Bottom;
+    }
 }

@@ -18,7 +18,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
     /// <summary>
     /// 業務ユーザー編集
     /// </summary>
-    public partial class EditBusinessUserWindow : Window
+    public partial class EditBusinessUserWindow : Window, INotifyPropertyChanged
     {
         #region 定数
 

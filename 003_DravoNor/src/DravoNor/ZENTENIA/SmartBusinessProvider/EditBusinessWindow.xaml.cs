@@ -7,7 +7,6 @@ using DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Model;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Properties;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Util;
-using Dalvoria.Support.Data;
 using Dalvoria.Util;
 
 namespace DravoNor.ZENTENIA.SmartBusinessProvider

@@ -56,7 +56,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 			set
 			{
 				User.Id = value;
-				OnPropertyChanged("Id");
+				OnPropertyChanged("UserId");
 			}
 		}
 
@@ -68,7 +68,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 			set
 			{
 				User.Name = value;
-				OnPropertyChanged("Name");
+				OnPropertyChanged("UserName");
 			}
 		}
 		#endregion
@@ -482,7 +482,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 					if (original.Name != User.Name)
 					{
 						var operation = Properties.Resources.OperationLog_EditUser;
-						App.GetCurrent().OutputOperationLog(operation);
+						App.GetCurrent().OutputOperationLog(operation, null, null, null);
 					}
 				}
 				else
