@@ -1,10 +1,9 @@
 using DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl;
 
-using SmartBusinessProvider.Common.Ctrl;
-using SmartBusinessProvider.Common.Util;
+using DravoNor.ZENTENIA.SmartBusinessProvider.Model;
 
 
-namespace RecordDesigner.Common {
+namespace DravoNor.ZENTENIA.SmartBusinessProvider {
     class ApplicationData {
 
         public UserEntity User {

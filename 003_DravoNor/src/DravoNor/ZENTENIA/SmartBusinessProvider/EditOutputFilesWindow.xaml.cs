@@ -282,7 +282,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
             try
             {
                 // 帳票出力に紐づく出力条件取得
-                var outputSetting = App.GetCurrent().CurrentData.DB.GetOutputSetting(Business.Id);
+                var outputSetting = App.GetCurrent().CurrentData.DB.GetOutputSettings(0, Business.Id);
                 if (0 < outputSetting.Count)
                 {
                     OriginOutputSetting = outputSetting.FirstOrDefault();
@@ -690,7 +690,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
         private bool ValidateInputData()
         {
             // 整合性 出力条件の取得
-            var tmpOutputSetting = App.GetCurrent().CurrentData.DB.GetOutputSetting(Business.Id);
+            var tmpOutputSetting = App.GetCurrent().CurrentData.DB.GetOutputSettings(0, Business.Id);
             // For a new record, any setting already stored for this business means another one was
             // created after loading.
             if (OriginOutputSetting == null)

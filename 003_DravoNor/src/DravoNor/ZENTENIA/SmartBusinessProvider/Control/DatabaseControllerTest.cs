@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using DravoNor.ZENTENIA.Util;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl;
-using DravoNor.ZENTENIA.SmartBusinessProvider.Forms;
-using DravoNor.ZENTENIA.SmartBusinessProvider.Forms.Template;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Util;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Model;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Control;
@@ -601,7 +599,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				string pass = wDatubaseController.GetUserPassword(id);
+				System.Security.SecureString pass = wDatubaseController.GetUserPassword(id);
 				// Only null fails; an empty password string still counts as found.
 				if (null != pass)
 				{
@@ -621,7 +619,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<UserEntity> users = wDatubaseController.GetBusinessAutorityList(businessId);
+				List<BusinessUserEntity> users = wDatubaseController.GetBusinessAutorityList(businessId);
 
 				// Null is not checked, so a null list throws and the catch returns false.
 				if (users.Count > 0)
@@ -766,7 +764,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 			{
 				// Pass means the call returned at least one element; an empty list fails even if
 				// no exception was thrown.
-				List<ElementEntity> elements  = wDatubaseController.DeleteRecord(businessId);
+				List<int> elements  = wDatubaseController.DeleteRecord(businessId);
 
 				if (elements.Count > 0)
 				{

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using DravoNor.ZENTENIA.SmartBusinessProvider;
-using DravoNor.ZENTENIA.SmartBusinessProvider.UI;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Util;
 
 namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control

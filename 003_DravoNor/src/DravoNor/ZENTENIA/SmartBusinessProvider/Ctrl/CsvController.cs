@@ -514,6 +514,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                 ElementDataEntity d = new ElementDataEntity
                                 {
                                     Id = eid--,
+                                    ElementId = elements[val.c].Id,
                                     SubElementId = subElement.val.Id,
                                     Data = subElement.val.Name,
                                     SelectStatus = lstChkNum.Contains(subElement.i + 1)
@@ -539,6 +540,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                             ElementDataEntity d = new ElementDataEntity
                             {
                                 Id = eid--,
+                                ElementId = elements[val.c].Id,
                                 SubElementId = elements[val.c].SubElements[subElement.i].Id
                             };
                             //選択肢じゃないレコード類はData部分に単一データを入力

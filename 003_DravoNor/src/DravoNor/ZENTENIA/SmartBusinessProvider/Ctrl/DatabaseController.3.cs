@@ -10,7 +10,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
     /// <summary>
     /// データベース操作
     /// </summary>
-    internal class DatabaseController: DatabaseControl
+    internal partial class DatabaseController: DatabaseControl
     {
         #region 操作ログ
 

@@ -1,5 +1,4 @@
 using Dalvoria.Util;
-using DravoNor.ZENTENIA.SmartBusinessProvider.Common;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Model;
 using DravoNor.ZENTENIA.SmartBusinessProvider.Model.EF;
 using Npgsql;

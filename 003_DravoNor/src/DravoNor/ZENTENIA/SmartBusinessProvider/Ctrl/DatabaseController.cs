@@ -152,7 +152,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                         ConfirmedCount = g.Sum((x) => confirmed[x.business_record_id].Count())
                                     }
                                 );
-                    return stat.ToList();
+                    return ToBusinessList(p.Ctx, role, userId, stat.ToList());
                 });
             }
             else
@@ -164,8 +164,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                         "'SELECT tbrf.business_id, tbrf.record_id FROM business_record_confirm tbrf') " +
                         "AS tbrf (business_id INTEGER, record_id INTEGER)";
                     var confirmed = p.Ctx.Database.SqlQuery<int>(sql).ToList().ToLookup((recordId) => recordId);
-                    // Same as the branch above but across all users' records; businesses with no
-                    // records at all do not appear in the result.
+                    // Same as the branch above but across all users' records.
                     var stat2 = p.Ctx.t_business_record
                                 .Select((r) => new { r.business_id, r.business_record_id })
                                 .ToList()
@@ -178,13 +177,32 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                         ConfirmedCount = g.Sum((x) => confirmed[x.business_record_id].Count())
                                     }
                                 );
-                    return stat2.ToList();
+                    return ToBusinessList(p.Ctx, role, userId, stat2.ToList());
 
                 });
             }
 
             ret = ret.ToList();
             return ret;
+        }
+
+        /// <summary>
+        /// 業務マスタから業務一覧を作る（一般ユーザは業務権限のある業務のみ）。
+        /// 権限はユーザの業務権限、確認済み件数は counts の同じ業務の値（無ければ0）
+        /// </summary>
+        private List<BusinessEntity> ToBusinessList(zenteniaEntities ctx, int role, string userId, List<BusinessEntity> counts)
+        {
+            var authorities = ctx.t_business_authority.Where((a) => a.user_id == userId).ToList();
+            return ctx.m_business.OrderBy((b) => b.business_id).ToList()
+                .Where((b) => role != UserEntity.Role_Normal || authorities.Any((a) => a.business_id == b.business_id))
+                .Select((b) => new BusinessEntity
+                {
+                    Id = b.business_id,
+                    Name = b.business_name,
+                    Status = b.business_status,
+                    Authority = authorities.Where((a) => a.business_id == b.business_id).Select((a) => a.authority).FirstOrDefault(),
+                    ConfirmedCount = counts.Where((c) => c.Id == b.business_id).Sum((c) => c.ConfirmedCount)
+                }).ToList();
         }
 
         /// <summary>
@@ -206,6 +224,10 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                     Id = s.e.element_id,
                                     BusinessId = businessId,
                                     Name = s.e.element_name,
+                                    Type = s.e.element_type,
+                                    Min = s.e.min_count,
+                                    Max = s.e.max_count,
+                                    Order = s.e.element_order,
                                     ProofingType = s.e.proofing_type,
                                     ElementRegion = s.e.element_region,
                                     ExistOCR = s.ExistOcr
@@ -213,6 +235,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                 };
                 return stat.ToList();
             });
+            ret.ForEach((e) => e.SubElements = GetSubElement(e.Id));
             return ret;
         }
 

@@ -1,4 +1,4 @@
-using SmartBusinessProvider.Common.Ctrl;
+using DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl;
 
 using System;
 using System.Collections.Generic;
