@@ -49,7 +49,7 @@ namespace System.ServiceProcess
 
         private string EntryPath => Path.Combine(Folder, ServiceName ?? "");
 
-        /// <summary>Status as last read; read from the entry on first use and after WaitForStatus.</summary>
+        /// <summary>Status as last read; read from the entry on first use and by WaitForStatus.</summary>
         public ServiceControllerStatus Status
         {
             get
@@ -80,11 +80,6 @@ namespace System.ServiceProcess
                 throw new InvalidOperationException("The service has not been started: " + ServiceName);
             }
             Write(ServiceControllerStatus.Stopped);
-        }
-
-        public void Refresh()
-        {
-            status = null;
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)

@@ -44,14 +44,15 @@ namespace DravoNor.Tests.ConfigurationTool
         [Fact]
         public void UnknownServiceIsLoggedAsWarningAndNotThrown()
         {
-            ServiceManager.StartService("NoSuchService");
-            ServiceManager.StopService("NoSuchService");
+            var name = "NoSuchService-" + Guid.NewGuid().ToString("N");
+            ServiceManager.StartService(name);
+            ServiceManager.StopService(name);
 
             // LogWriter はテストのプロセス名の .log を実行フォルダの Log に書く
             var logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
-            var log = string.Concat(Directory.GetFiles(logDir, "*.log").Select(File.ReadAllText));
-            Assert.Contains("WARN", log);
-            Assert.Contains("NoSuchService", log);
+            var warnings = Directory.GetFiles(logDir, "*.log").SelectMany(File.ReadAllLines)
+                .Where(l => l.Contains("\tWARN\t") && l.Contains(name));
+            Assert.Equal(2, warnings.Count());
         }
     }
 }
