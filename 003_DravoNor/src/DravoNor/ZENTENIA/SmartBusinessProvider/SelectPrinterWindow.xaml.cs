@@ -153,12 +153,12 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 		{
 			InitializeComponent();
 
-			this.DataContext = this; // バインド有効化
-
 			// These properties raise no change notification, so defaults must be set before the
-			// window shows. PrinterInfoList is afterwards only cleared and refilled, never
+			// bindings read them. PrinterInfoList is afterwards only cleared and refilled, never
 			// replaced, since bindings and the sort view hold this instance.
 			this.InitializeParameter(); // 画面表示用パラメータ初期化
+
+			this.DataContext = this; // バインド有効化
 
 			// Runs after the content first renders, so the window is visible before the printer
 			// list file is read.
