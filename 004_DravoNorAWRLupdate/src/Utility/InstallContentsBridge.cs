@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -33,18 +32,7 @@ namespace DravoNor.AWRLupdate.Utility
                 {
                     return;
                 }
-                using (Process p = new Process())
-                {
-                    p.StartInfo.FileName = module;
-                    p.StartInfo.UseShellExecute = false;
-                    p.StartInfo.CreateNoWindow = true;
-                    p.Start();
-                    p.WaitForExit();
-                    if (p.ExitCode != 0)
-                    {
-                        throw new InvalidOperationException($"{MODULE_NAME} ({p.ExitCode})");
-                    }
-                }
+                ProcessRunner.Run(module);
             }
             finally
             {

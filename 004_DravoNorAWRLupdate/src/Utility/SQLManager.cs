@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using DravoNor.Properties;
@@ -86,33 +85,7 @@ namespace DravoNor.AWRLupdate.Utility
         /// </summary>
         private static string RunPsql(string serverName, string userName, string args, string input)
         {
-            using (Process p = new Process())
-            {
-                p.StartInfo.FileName = PSQL;
-                p.StartInfo.Arguments = $"-X -q -v ON_ERROR_STOP=1 -h {Quote(serverName)} -U {Quote(userName)} {args}";
-                p.StartInfo.UseShellExecute = false;
-                p.StartInfo.CreateNoWindow = true;
-                p.StartInfo.RedirectStandardInput = true;
-                p.StartInfo.RedirectStandardOutput = true;
-                p.StartInfo.RedirectStandardError = true;
-                p.Start();
-
-                // 標準エラーは別スレッドで読む（パイプの詰まり防止）
-                var stderr = p.StandardError.ReadToEndAsync();
-                if (input != null)
-                {
-                    p.StandardInput.Write(input);
-                }
-                p.StandardInput.Close();
-                string stdout = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-
-                if (p.ExitCode != 0)
-                {
-                    throw new InvalidOperationException($"{PSQL} ({p.ExitCode}): {stderr.Result}");
-                }
-                return stdout;
-            }
+            return ProcessRunner.Run(PSQL, $"-X -q -v ON_ERROR_STOP=1 -h {Quote(serverName)} -U {Quote(userName)} {args}", input);
         }
 
         /// <summary>

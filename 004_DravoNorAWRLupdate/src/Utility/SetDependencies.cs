@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -50,21 +49,7 @@ namespace DravoNor.AWRLupdate.Utility
                 {
                     return;
                 }
-                using (Process p = new Process())
-                {
-                    p.StartInfo.FileName = SC;
-                    p.StartInfo.Arguments = $"config \"{service}\" depend= \"{depend}\"";
-                    p.StartInfo.UseShellExecute = false;
-                    p.StartInfo.CreateNoWindow = true;
-                    p.StartInfo.RedirectStandardOutput = true;
-                    p.Start();
-                    string stdout = p.StandardOutput.ReadToEnd();
-                    p.WaitForExit();
-                    if (p.ExitCode != 0)
-                    {
-                        throw new InvalidOperationException($"{SC} ({p.ExitCode}): {stdout}");
-                    }
-                }
+                ProcessRunner.Run(SC, $"config \"{service}\" depend= \"{depend}\"");
             }
             finally
             {

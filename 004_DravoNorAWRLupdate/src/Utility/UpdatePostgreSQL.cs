@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -50,19 +49,7 @@ namespace DravoNor.AWRLupdate.Utility
                 }
                 foreach (string installer in Directory.GetFiles(upgradePath, INSTALLER_PATTERN).OrderBy(f => f, StringComparer.Ordinal))
                 {
-                    using (Process p = new Process())
-                    {
-                        p.StartInfo.FileName = installer;
-                        p.StartInfo.UseShellExecute = false;
-                        p.StartInfo.CreateNoWindow = true;
-                        p.StartInfo.WorkingDirectory = Directory.Exists(updatePath) ? updatePath : upgradePath;
-                        p.Start();
-                        p.WaitForExit();
-                        if (p.ExitCode != 0)
-                        {
-                            throw new InvalidOperationException($"{installer} ({p.ExitCode})");
-                        }
-                    }
+                    ProcessRunner.Run(installer, workingDirectory: Directory.Exists(updatePath) ? updatePath : upgradePath);
                 }
             }
             finally
