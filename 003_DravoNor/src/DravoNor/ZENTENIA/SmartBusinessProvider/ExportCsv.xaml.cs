@@ -70,7 +70,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                         ProgressWindow progressWnd = new ProgressWindow(Properties.Resources.Progress_ExportRecord, () =>
                         {
                             DatabaseController db = App.GetCurrent().CurrentData.DB;
-                            List<ElementEntity> elements = db.GetElementList(Business.Id);
+                            // CSV取込みは列の位置を表示順として照合するため、表示順で出力する
+                            List<ElementEntity> elements = db.GetElementList(Business.Id).OrderBy(e => e.Order).ToList();
                             List<RecordEntity> records = db.GetRecordList(Business.Id);
                             db.LoadRecordDatas(Business.Id, records);
 
