@@ -47,6 +47,18 @@ namespace DravoNor.Tests.SmartBusinessProvider
         }
 
         [Fact]
+        public void WithElementIdsTheRecordNumberColumnReadsBackAsANewFreeTextElement()
+        {
+            var csv = new CsvController();
+            csv.SetElementData(Elements(), true, true);
+
+            var read = csv.GetElementData(true);
+
+            Assert.Equal(new[] { 1, 2, -3 }, read.Select(e => e.Id));
+            Assert.Equal(ElementEntity.Type_FreeText, read[2].Type);
+        }
+
+        [Fact]
         public void AnExportedFileReadsBackAsTheSameRecords()
         {
             var elements = Elements();

@@ -15,7 +15,9 @@ namespace Dalvoria.Util
         public static WINDOWPLACEMENT GetWindowPlacement(Window wnd)
         {
             IntPtr handle = new WindowInteropHelper(wnd).Handle;
-            WINDOWPLACEMENT placement;
+            WINDOWPLACEMENT placement = new WINDOWPLACEMENT();
+            // 取得前に構造体のサイズを設定する (未設定だと取得に失敗する)
+            placement.length = System.Runtime.InteropServices.Marshal.SizeOf(typeof(WINDOWPLACEMENT));
             NativeMethods.GetWindowPlacement(handle, out placement);
             return placement;
         }

@@ -177,7 +177,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 }
 
                 // Setting DialogResult inside Loaded closes the window at once. Because the value
-                // is true, the Closing handler skips its discard confirmation.
+                // is true, the Closing handler skips its discard confirmation; isError tells the
+                // caller that nothing was created.
                 if (recordMax < 0)
                 {
                     String errMessage = Properties.Resources.ErrLoginMsg_InvalidateRecordMax;
@@ -187,6 +188,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                     MyMessage.ShowErrorMessage(Properties.Resources.CreateBusinessWnd_Title, errMessage, this);
                     // 画面を閉じる。
                     DialogResult = true;
+                    isError = true;
                     return;
                 }
                 // A maximum of 0 means no limit. Only the count is shown, with no colour or
@@ -215,7 +217,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 else if (percent <= thresholdRecord10)
                 {
                     WarningMessage = string.Format(Properties.Resources.ImportCsvWnd_WarningMessageFormat, thresholdRecord10);
-                    RecordCounterBrush = Brushes.Red;
+                    RecordCounterBrush = Brushes.Orange;
                 }
                 else
                 {
@@ -232,7 +234,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 // 画面を閉じる。
                 DialogResult = true;
                 // DialogResult is true here just as on a successful create, so isError is what
-                // tells this close apart. It is set only on this path.
+                // tells this close apart. It is set only on the error paths.
                 isError = true;
             }
         }

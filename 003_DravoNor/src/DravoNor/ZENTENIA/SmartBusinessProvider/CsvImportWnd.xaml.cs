@@ -129,7 +129,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 }
                 else if (percent <= thresholdRecord10)
                 {
-                    RecordCounterBrush = Brushes.Red;
+                    RecordCounterBrush = Brushes.Orange;
                     WarningMessage = string.Format(Properties.Resources.ImportCsvWnd_WarningMessageFormat, thresholdRecord10);
                 }
             }

@@ -179,8 +179,10 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 				// isErrorがTrue == Edit時にしかありえないので、ここはそのままでOK。
 				if (this.DialogResult == true)
 				{
-					// This is reached after a save or a failed password load, and it skips both
-					// the discard prompt and the cleanup below.
+					// This is reached after a save or a failed password load, and it skips the
+					// discard prompt. The saved passwords are disposed here (null after a failed load).
+					originalPassword?.Dispose();
+					originalConfirm?.Dispose();
 					return;
 				}
 

@@ -716,15 +716,15 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 }, _ =>
                 {
                     // This CanExecute has a side effect: each time WPF queries it, it sets the
-                    // visibility of the display-item submenu. It always returns true. It reads
-                    // Data.User and SelectedBusiness without null checks.
-                    if (Data.User.Role == UserEntity.Role_Administrator)
+                    // visibility of the display-item submenu. It always returns true. With no user
+                    // logged in, or a non-administrator with no business selected, it is hidden.
+                    if (Data.User != null && Data.User.Role == UserEntity.Role_Administrator)
                     {
                         EditDisplayItem.Visibility = Visibility.Visible;
                     }
                     else
                     {
-                        if (Data.DB.IsBusinessAutority(Data.User.Id, SelectedBusiness.Id))
+                        if (Data.User != null && SelectedBusiness != null && Data.DB.IsBusinessAutority(Data.User.Id, SelectedBusiness.Id))
                         {
                             EditDisplayItem.Visibility = Visibility.Visible;
                         }

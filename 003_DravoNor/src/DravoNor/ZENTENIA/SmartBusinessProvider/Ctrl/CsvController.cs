@@ -699,7 +699,12 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 // and left empty below. It lines up with the record-id row that SetRecordData
                 // writes.
                 var recordBody = new List<string>(colCount){RecordNo, ElementEntity.Type_FreeText.ToString()};
-                //最初の2列しか書かない。
+                if (elementIdFlag)
+                {
+                    //IDタグの列は空欄 (新規扱い) にする
+                    recordBody.Insert(0, string.Empty);
+                }
+                //最初の2列 (ID列があれば3列) しか書かない。
                 var bodyInputedCount = recordBody.Count();
                 for (var i = 0; i < colCount - bodyInputedCount; i++)
                 {

@@ -328,6 +328,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                     {
                         d.ElementId = subElementDB.element_id;
                         d.SubElementId = subElementDB.sub_element_id;
+                        //更新済みのデータは後の副要素の入力IDと照合しない
+                        dataList.Remove(d);
                     });
                     se.ElementId = item.Id;
                     // From here on, se.Id holds the database id.
@@ -369,7 +371,6 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                     data.defect_status = d.DefectStatus;
 
                     datas.Add(data);
-                    d.Id = data.element_data_id;
                     data = null;
                 }
                 // All data rows of one record are inserted with a single SaveChanges.
@@ -377,6 +378,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 ctx.SaveChanges();
                 foreach (t_element_data d in datas)
                 {
+                    // 採番された element_data_id を同じ並びの ElementDataEntity に戻す
+                    r.Datas[datas.IndexOf(d)].Id = d.element_data_id;
                     ((IObjectContextAdapter)ctx).ObjectContext.Detach(d);
                 }
                 ((IObjectContextAdapter)ctx).ObjectContext.Detach(record);

@@ -280,6 +280,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                             {
                                 d.ElementId = subelementDb.element_id;
                                 d.SubElementId = subelementDb.sub_element_id;
+                                //更新済みのデータは後の要素の入力IDと照合しない
+                                dataList.Remove(d);
                             });
                             //こちらも更新
                             se.val.ElementId = subelementDb.element_id;

@@ -96,10 +96,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
             DBAccess(p =>
             {
                 // PostgreSQL large object operations through Npgsql must run inside a transaction,
-                // so the unlink happens within this scope.
-                using (p.Ctx.Database.BeginTransaction())
+                // so the unlink happens within this scope and is committed with it.
+                using (var tran = p.Ctx.Database.BeginTransaction())
                 {
                     DeleteData(p.Ctx, loid);
+                    tran.Commit();
                 }
                 return;
             }, null);

@@ -41,8 +41,14 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Model {
                 Doc.Close();
                 Doc = null;
             }
+            // ストリームから開いたパッケージを閉じてストアから外す
+            if ( _uri != null ) {
+                PackageStore.GetPackage(_uri)?.Close();
+                PackageStore.RemovePackage(_uri);
+                _uri = null;
+            }
            
-            Caches.Clear();
+            Caches?.Clear();
         }
 
         /// <summary>
@@ -97,7 +103,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Model {
                 // The package must be registered before the XpsDocument is built from its URI.
                 PackageStore.AddPackage(_uri, p);
 
-                XpsDocument x = new XpsDocument(p, CompressionOption.NotCompressed, _uri.AbsolutePath);
+                XpsDocument x = new XpsDocument(p, CompressionOption.NotCompressed, _uri.AbsoluteUri);
                 FixedDocumentSequence dseq = x.GetFixedDocumentSequence();
                 // Doc is assigned only after the sequence is read. If reading fails, Doc stays
                 // null after the Clear above.
@@ -192,6 +198,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Model {
                         }
                     }
                 }
+                PackageStore.RemovePackage(uri);
+                p.Close();
             }
 
             return ret;
