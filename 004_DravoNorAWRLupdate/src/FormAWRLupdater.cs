@@ -1321,7 +1321,7 @@ namespace DravoNor.AWRLupdate
         {
             // Starts services in the order of the dependencies set in DoWork: database, job
             // manager, web server, monitor, and last the input service, which depends on the
-            // others. Only the 17 database service is started here.
+            // others. The 17 database service is started, or the 14 one where 17 is not installed.
             LogWriter.Debug($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", string.Format(Properties.M0010, threadId));
             try
             {
@@ -1329,6 +1329,11 @@ namespace DravoNor.AWRLupdate
                 if (serviceList.Contains("postgresql-x64-17"))
                 {
                     ServiceManager.StartService("postgresql-x64-17");
+                }
+                else if (serviceList.Contains("postgresql-x64-14"))
+                {
+                    // 14 だけの環境では停止した 14 を起動し直す
+                    ServiceManager.StartService("postgresql-x64-14");
                 }
 
 

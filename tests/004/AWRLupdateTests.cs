@@ -86,6 +86,7 @@ namespace DravoNor.Tests.AWRLupdate
                 Directory.Delete(dir, true);
             }
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\DRAVONOR", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\PostgreSQL", false);
         }
 
         private static void Write(string path, string text)
@@ -160,6 +161,18 @@ namespace DravoNor.Tests.AWRLupdate
     
 
         [Fact]
+        public void WithOnlyPostgreSql14InstalledItsServiceRunsAgainAfterTheInstall()
+        {
+            File.Delete(Path.Combine(sb, "services", "postgresql-x64-17"));
+            Write(Path.Combine(sb, "services", "postgresql-x64-14"), "Running");
+
+            var form = Install(null, null);
+
+            Assert.Equal("インストールが完了しました。", Status(form));
+            Assert.Equal("Running", Service("postgresql-x64-14"));
+        }
+
+        [Fact]
         public void FailedServiceStartRollsBackFilesAndVersions()
         {
             var form = Install(null, (s, e) =>
@@ -198,6 +211,24 @@ namespace DravoNor.Tests.AWRLupdate
             {
                 Psql("DROP TABLE IF EXISTS zentenia.awrl_t1; DROP TABLE IF EXISTS zentenia.awrl_t2;");
             }
+        }
+
+        [Fact]
+        public void PostgreSqlFilesAreBackedUpAndReplacedInTheVersion14InstallWhenOnlyItsKeyExists()
+        {
+            var key = Registry.LocalMachine.CreateSubKey(RegistryManager.REG_KEY_POSTGRESQL14);
+            key.SetValue("Base Directory", Path.Combine(sb, "pg14"));
+            key.Close();
+            string installed = Path.Combine(sb, "pg14", "bin", "pg.conf.txt");
+            Write(installed, "old");
+            string file = Path.Combine(ExeDir, "UpdateFile", "PostgreSQL", "ProgramFiles", "bin", "pg.conf.txt");
+            Write(file, "new");
+
+            var backup = UpdateManager.BackupPostgreSQL(new List<string> { file }, Path.Combine(sb, "backup"));
+            UpdateManager.UpdatePostgreSQL(new List<string> { file });
+
+            Assert.Equal("old", File.ReadAllText(backup[installed]));
+            Assert.Equal("new", File.ReadAllText(installed));
         }
 
         [Fact]

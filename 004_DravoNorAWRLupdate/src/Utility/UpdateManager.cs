@@ -774,9 +774,9 @@ namespace DravoNor.AWRLupdate.Utility
 
                     if (filePath.Contains(PATH_BASE_PROGRAM))
                     {
-                        // Backup and update use only the PostgreSQL 17 install path, unlike the
-                        // version check, which falls back to 14.
-                        string installPath = RegistryManager.GetPostgreSQLInstallPath(RegistryManager.REG_KEY_POSTGRESQL17);
+                        // Like the version check, backup and update take the PostgreSQL 17 install
+                        // path and fall back to 14.
+                        string installPath = RegistryManager.GetPostgreSQLInstallPath(RegistryManager.REG_KEY_POSTGRESQL17) ?? RegistryManager.GetPostgreSQLInstallPath(RegistryManager.REG_KEY_POSTGRESQL14);
 
                         BackupProgramFile(file, installPath, basePath, ref backupFiles);
                     }
@@ -1270,7 +1270,7 @@ namespace DravoNor.AWRLupdate.Utility
 
                     if (filePath.Contains(PATH_BASE_PROGRAM))
                     {
-                        string installPath = RegistryManager.GetPostgreSQLInstallPath(RegistryManager.REG_KEY_POSTGRESQL17);
+                        string installPath = RegistryManager.GetPostgreSQLInstallPath(RegistryManager.REG_KEY_POSTGRESQL17) ?? RegistryManager.GetPostgreSQLInstallPath(RegistryManager.REG_KEY_POSTGRESQL14);
                         //ファイルの相対パスを取得
                         string partPath = file.Substring(file.LastIndexOf(PATH_BASE_PROGRAM)).Replace(PATH_BASE_PROGRAM + Path.DirectorySeparatorChar, "");
                         //アップデート対象のファイルパスを取得
