@@ -87,9 +87,9 @@ namespace DravoNor.FdemScenario
             catch (ApiException ex)
             {
                 Console.Error.Write(ex);
-                // Closing stderr means later writes from this process no longer reach the error
-                // stream.
-                Console.Error.Close();
+                // Flushed, not closed, so a later failure in this process can still write to the
+                // error stream.
+                Console.Error.Flush();
                 // SDK errors keep their meaning through the mapped code; any other exception
                 // becomes -1.
                 return convertExceptionCode(ex);
@@ -97,7 +97,7 @@ namespace DravoNor.FdemScenario
             catch (Exception ex)
             {
                 Console.Error.Write(ex);
-                Console.Error.Close();
+                Console.Error.Flush();
                 return Code.FDEM_FATAL_FAILURE;
             }
 
@@ -143,14 +143,14 @@ namespace DravoNor.FdemScenario
             {
                 // Error.
                 Console.Error.Write(ex);
-                Console.Error.Close();
+                Console.Error.Flush();
                 return convertExceptionCode(ex);
             }
             catch (Exception ex)
             {
                 // Error.
                 Console.Error.Write(ex);
-                Console.Error.Close();
+                Console.Error.Flush();
                 return Code.FDEM_FATAL_FAILURE;
             }
         }

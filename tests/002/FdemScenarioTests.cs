@@ -19,7 +19,7 @@ namespace DravoNor.Tests.FdemScenario
             Directory.CreateDirectory(Path.Combine(dir, "scenarios"));
             Environment.SetEnvironmentVariable(ServiceController.FolderVariable, Path.Combine(dir, "services"));
             Environment.SetEnvironmentVariable("DRAVONOR_FDEM_SCENARIO_DIR", Path.Combine(dir, "scenarios"));
-            // FdemScenario は例外時に Console.Error を閉じるため、テスト中は差し替える
+            // FdemScenario は例外を Console.Error に書くため、テスト中は差し替える
             Console.SetError(new StringWriter());
         }
 
@@ -88,7 +88,7 @@ namespace DravoNor.Tests.FdemScenario
             var fdem = new Fdem();
 
             Assert.Equal(Fdem.Code.FDEM_SCENARIO_NOT_EXIST, fdem.FDEM_ExportScenario("Z", Path.Combine(dir, "z.txt")));
-            Console.SetError(new StringWriter());
+            // 2 度目の失敗も Console.Error に書けてコードを返す
             Assert.Equal(Fdem.Code.FDEM_RELATIVE_PATH_NOT_ALLOWED, fdem.FDEM_ExportScenario("A", "export.txt"));
         }
     }
