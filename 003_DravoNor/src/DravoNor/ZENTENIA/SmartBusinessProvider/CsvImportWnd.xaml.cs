@@ -257,12 +257,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 
                 ProgressWindow progressWnd = new ProgressWindow(Properties.Resources.Progress_AddRecord, () =>
                 {
-                    if (!Add)
-                    {
-                        currentData.DB.DeleteRecord(Business.Id);
-                    }
-                    // CSV の項目は登録済みの項目と順に名前で照合され、違えば FormatException
-                    currentData.DB.AddRecord(Business.Id, currentData.User.Id, elements, records);
+                    // CSV の項目は登録済みの項目と順に名前で照合され、違えば FormatException。
+                    // 入れ替えのときの既存レコードの削除も同じトランザクションで行う
+                    currentData.DB.AddRecord(Business.Id, currentData.User.Id, elements, records, !Add);
                 })
                 {
                     Owner = this

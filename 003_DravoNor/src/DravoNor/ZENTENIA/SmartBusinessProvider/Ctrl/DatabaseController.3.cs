@@ -231,7 +231,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// <param name="userId">アカウント</param>
         /// <param name="elements">可変データ</param>
         /// <param name="records">レコード</param>
-        internal void AddRecord(int businessId, string userId, List<ElementEntity> elements, List<RecordEntity> records)
+        /// <param name="replace">登録済みレコードを同じトランザクションで削除してから登録する</param>
+        internal void AddRecord(int businessId, string userId, List<ElementEntity> elements, List<RecordEntity> records, bool replace = false)
         {
             DBAccess((SqlParam<zenteniaEntities> p) =>
             {
@@ -290,6 +291,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                         // The element id is replaced only after its sub-elements are processed,
                         // because the data filter above compares against the old input id.
                         ee.val.Id = eleDb.element_id;
+                    }
+                    //入れ替えの場合は照合が済んでから削除する (失敗すれば削除も戻る)
+                    if (replace)
+                    {
+                        DeleteRecord(p.Ctx, businessId);
                     }
                     //レコード挿入
                     AddRecord(p.Ctx, businessId, records);
