@@ -37,10 +37,9 @@ namespace DravoNor.ZENTENIA.ConfigurationTool.Utility
 
         private static int retryCount = 3;
         /// <summary>
-        /// WaitForStatus reads this value as milliseconds, so 10000 gives a 10-second wait on each
-        /// attempt.
+        /// A 10-second wait on each attempt.
         /// </summary>
-        private static double timeoutSeconds = 10000;
+        private static double timeoutMilliseconds = 10000;
         internal static string clientHostId = "";
         /// <summary>
         /// Read once, when the class is initialized. The start and end debug logs therefore show
@@ -75,7 +74,7 @@ namespace DravoNor.ZENTENIA.ConfigurationTool.Utility
 
                 using (var service = new ServiceController(serviceName))
                 {
-                    TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutSeconds);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
                     int i = 0;
                     // ServiceController caches Status, but WaitForStatus refreshes it. Each pass
                     // of the loop therefore tests the state left by the last wait. A service that
@@ -172,7 +171,7 @@ namespace DravoNor.ZENTENIA.ConfigurationTool.Utility
 
                 using (var service = new ServiceController(serviceName))
                 {
-                    TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutSeconds);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
                     int i = 0;
                     // A service that is already stopped skips the loop entirely.
                     while (service.Status != ServiceControllerStatus.Stopped)
