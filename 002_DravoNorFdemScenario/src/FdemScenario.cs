@@ -37,20 +37,20 @@ namespace DravoNor.FdemScenario
                 }
                 // Either PostgreSQL 14 or 17 is enough; the call fails only when neither service
                 // is installed.
-                if (!DravoNor.FdemScenario.Utility.ServiceManager.IsServiceExists(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL14) && !DravoNor.FdemScenario.Utility.ServiceManager.IsServiceExists(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL17))
+                if (!ServiceManager.IsServiceExists(ServiceManager.SERVICE_POSTGRESQL14) && !ServiceManager.IsServiceExists(ServiceManager.SERVICE_POSTGRESQL17))
                 {
                     return Code.FDEM_NOT_EXIST_POSTGRESQL;
                 }
 
                 // Existence is checked first so a missing service reports -2 rather than -3;
                 // either version running passes.
-                if (!DravoNor.FdemScenario.Utility.ServiceManager.IsServiceStarted(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL14) && !DravoNor.FdemScenario.Utility.ServiceManager.IsServiceStarted(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL17))
+                if (!ServiceManager.IsServiceStarted(ServiceManager.SERVICE_POSTGRESQL14) && !ServiceManager.IsServiceStarted(ServiceManager.SERVICE_POSTGRESQL17))
                 {
                     return Code.FDEM_STOP_POSTGRESQL;
                 }
 
                 // FDEMSDKをコール
-                IList<DravoNor.FormDataEntry.SDK.PublicClasses.Scenario> scenarios = api.GetScenarioList();
+                IList<Scenario> scenarios = api.GetScenarioList();
 
                 // 戻り値の件数が0件の場合（正常終了）
                 if (scenarios.Count == 0)
@@ -61,13 +61,13 @@ namespace DravoNor.FdemScenario
                 // FDEMSDKの情報をシナリオ管理の情報に変換
                 // シナリオ管理の情報
                 // さくせすハンターNEW for FDEMのScenarioInfoに変換
-                foreach (DravoNor.FormDataEntry.SDK.PublicClasses.Scenario scenario in scenarios)
+                foreach (Scenario scenario in scenarios)
                 {
                     ScenarioInfo info = new ScenarioInfo();
                     info.ScenarioId = scenario.ScenarioId;
                     info.ScenarioName = scenario.ScenarioName;
                     // Copied into a new List so the result does not share the SDK's collection.
-                    info.FormIdList = scenario.FormIdList.ToList<System.String>();
+                    info.FormIdList = scenario.FormIdList.ToList();
                     info.InputFolder = scenario.InputFolder;
                     info.OutputFolderList = scenario.OutputFolderList;
                     // Stored as its integer value, so callers compare against the SDK enum's
@@ -123,12 +123,12 @@ namespace DravoNor.FdemScenario
         {
             try
             {
-                if (!DravoNor.FdemScenario.Utility.ServiceManager.IsServiceExists(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL14) && !DravoNor.FdemScenario.Utility.ServiceManager.IsServiceExists(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL17))
+                if (!ServiceManager.IsServiceExists(ServiceManager.SERVICE_POSTGRESQL14) && !ServiceManager.IsServiceExists(ServiceManager.SERVICE_POSTGRESQL17))
                 {
                     return Code.FDEM_NOT_EXIST_POSTGRESQL;
                 }
 
-                if (!DravoNor.FdemScenario.Utility.ServiceManager.IsServiceStarted(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL14) && !DravoNor.FdemScenario.Utility.ServiceManager.IsServiceStarted(DravoNor.FdemScenario.Utility.ServiceManager.SERVICE_POSTGRESQL17))
+                if (!ServiceManager.IsServiceStarted(ServiceManager.SERVICE_POSTGRESQL14) && !ServiceManager.IsServiceStarted(ServiceManager.SERVICE_POSTGRESQL17))
                 {
                     return Code.FDEM_STOP_POSTGRESQL;
                 }
