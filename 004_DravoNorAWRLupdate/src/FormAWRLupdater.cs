@@ -655,7 +655,7 @@ namespace DravoNor.AWRLupdate
         /// </summary>
         /// <param name="sender">イベント発生オブジェクト</param>
         /// <param name="e">イベント発生状態</param>
-        private void bgWorker_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
+        private void bgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             LogWriter.Debug($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", string.Format(Properties.M0010, threadId));
             try
@@ -1569,7 +1569,7 @@ namespace DravoNor.AWRLupdate
                 // the column or index name. The parts are read only after a pattern has matched
                 // the full name.
                 string[] Datas3 = Path.GetFileNameWithoutExtension(sqlFile).Split('-');
-                if (System.Text.RegularExpressions.Regex.IsMatch(fileName, REGEX_SQL_NAME_TABLE, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                if (Regex.IsMatch(fileName, REGEX_SQL_NAME_TABLE, RegexOptions.IgnoreCase))
                 {
                     try
                     {
@@ -1598,7 +1598,7 @@ namespace DravoNor.AWRLupdate
                     }
 
                 }
-                else if (System.Text.RegularExpressions.Regex.IsMatch(fileName, REGEX_SQL_NAME_COLUMN, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                else if (Regex.IsMatch(fileName, REGEX_SQL_NAME_COLUMN, RegexOptions.IgnoreCase))
                 {
                     try
                     {
@@ -1623,7 +1623,7 @@ namespace DravoNor.AWRLupdate
                     }
 
                 }
-                else if (System.Text.RegularExpressions.Regex.IsMatch(fileName, REGEX_SQL_NAME_INDEX, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                else if (Regex.IsMatch(fileName, REGEX_SQL_NAME_INDEX, RegexOptions.IgnoreCase))
                 {
                     try
                     {
@@ -1790,7 +1790,7 @@ namespace DravoNor.AWRLupdate
                 sr.Dispose();
             };
 
-            System.ServiceProcess.ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
+            ServiceController[] services = ServiceController.GetServices();
             Array.ForEach(services, action);
         }
 
