@@ -30,7 +30,7 @@ namespace Dalvoria.View
             if (DropDownMenu == null) { return; }
             // Placement is set on every click so the menu always opens under this button.
             DropDownMenu.PlacementTarget = this;
-            DropDownMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+            DropDownMenu.Placement = PlacementMode.Bottom;
             DropDownMenu.IsOpen = !DropDownMenu.IsOpen;
         }
     }

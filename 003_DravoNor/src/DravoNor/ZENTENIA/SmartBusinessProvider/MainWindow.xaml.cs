@@ -1363,7 +1363,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 return;
             }
 
-            if (System.Windows.Media.VisualTreeHelper.GetChildrenCount(view) <= 0)
+            if (VisualTreeHelper.GetChildrenCount(view) <= 0)
             {
                 return;
             }
@@ -1371,13 +1371,13 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
             // This walks the default ListView template: first the border, then the ScrollViewer,
             // whose content is the items presenter. A different template makes one of these
             // lookups fail, and the handler then returns early.
-            FrameworkElement border = System.Windows.Media.VisualTreeHelper.GetChild(view, 0) as FrameworkElement;
+            FrameworkElement border = VisualTreeHelper.GetChild(view, 0) as FrameworkElement;
             if (border == null)
             {
                 return;
             }
 
-            ScrollViewer scrollViewer = System.Windows.Media.VisualTreeHelper.GetChild(border, 0) as ScrollViewer;
+            ScrollViewer scrollViewer = VisualTreeHelper.GetChild(border, 0) as ScrollViewer;
             if (scrollViewer == null)
             {
                 return;
@@ -1560,18 +1560,18 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 return;
             }
 
-            if (System.Windows.Media.VisualTreeHelper.GetChildrenCount(view) <= 0)
+            if (VisualTreeHelper.GetChildrenCount(view) <= 0)
             {
                 return;
             }
 
-            FrameworkElement border = System.Windows.Media.VisualTreeHelper.GetChild(view, 0) as FrameworkElement;
+            FrameworkElement border = VisualTreeHelper.GetChild(view, 0) as FrameworkElement;
             if (border == null)
             {
                 return;
             }
 
-            ScrollViewer scrollViewer = System.Windows.Media.VisualTreeHelper.GetChild(border, 0) as ScrollViewer;
+            ScrollViewer scrollViewer = VisualTreeHelper.GetChild(border, 0) as ScrollViewer;
             if (scrollViewer == null)
             {
                 return;

@@ -191,7 +191,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 			// Clearing first keeps a repeated load from duplicating entries.
 			PrinterInfoList.Clear();
 
-			foreach (var p in PrinterListUtil.GetPrinterlist(DravoNor.ZENTENIA.SmartBusinessProvider.Properties.Settings.Default.PrinterListFile))
+			foreach (var p in PrinterListUtil.GetPrinterlist(Properties.Settings.Default.PrinterListFile))
 			{
 				PrinterInfo printer = new PrinterInfo() { Name = p };
 				PrinterInfoList.Add(printer);
