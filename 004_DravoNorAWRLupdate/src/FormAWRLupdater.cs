@@ -1568,7 +1568,7 @@ namespace DravoNor.AWRLupdate
                 // update, orders, c, note]. Index 1 is the schema, 2 the action, 3 the table and 5
                 // the column or index name. The parts are read only after a pattern has matched
                 // the full name.
-                string[] Datas3 = Path.GetFileNameWithoutExtension(sqlFile).Split('-');
+                string[] nameParts = Path.GetFileNameWithoutExtension(sqlFile).Split('-');
                 if (Regex.IsMatch(fileName, REGEX_SQL_NAME_TABLE, RegexOptions.IgnoreCase))
                 {
                     try
@@ -1576,18 +1576,18 @@ namespace DravoNor.AWRLupdate
 
                         // The action is compared ignoring case, as the IgnoreCase patterns allow
                         // "CREATE". Update and delete both take the else branch.
-                        if (Datas3[2].Equals(DB_SCHEMA_CHANGE_CREATE, StringComparison.OrdinalIgnoreCase))
+                        if (nameParts[2].Equals(DB_SCHEMA_CHANGE_CREATE, StringComparison.OrdinalIgnoreCase))
                         {
-                            if (!SQLManager.ExistTables(serverName, posgreUser, Datas3[1], Datas3[3], false))
+                            if (!SQLManager.ExistTables(serverName, posgreUser, nameParts[1], nameParts[3], false))
                             {
-                                LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1031, WithoutMessageID(Properties.M1037), Datas3[3], sqlFile)}");
+                                LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1031, WithoutMessageID(Properties.M1037), nameParts[3], sqlFile)}");
                                 return false;
                             }
                         }
                         // 存在確認と状態比較bool(false：存在する、true：存在しない)
-                        else if (!SQLManager.ExistTables(serverName, posgreUser, Datas3[1], Datas3[3], true))
+                        else if (!SQLManager.ExistTables(serverName, posgreUser, nameParts[1], nameParts[3], true))
                         {
-                            LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1032, WithoutMessageID(Properties.M1037), Datas3[3], sqlFile)}");
+                            LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1032, WithoutMessageID(Properties.M1037), nameParts[3], sqlFile)}");
                             return false;
                         }
                     }
@@ -1602,23 +1602,23 @@ namespace DravoNor.AWRLupdate
                 {
                     try
                     {
-                        if (Datas3[2].Equals(DB_SCHEMA_CHANGE_CREATE, StringComparison.OrdinalIgnoreCase))
+                        if (nameParts[2].Equals(DB_SCHEMA_CHANGE_CREATE, StringComparison.OrdinalIgnoreCase))
                         {
-                            if (!SQLManager.ExistColums(serverName, posgreUser, Datas3[1], Datas3[3], Datas3[5], false))
+                            if (!SQLManager.ExistColums(serverName, posgreUser, nameParts[1], nameParts[3], nameParts[5], false))
                             {
-                                LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1033, Datas3[3], $"{WithoutMessageID(Properties.M1038)}", Datas3[5], sqlFile)}");
+                                LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1033, nameParts[3], $"{WithoutMessageID(Properties.M1038)}", nameParts[5], sqlFile)}");
                                 return false;
                             }
                         }
-                        else if (!SQLManager.ExistColums(serverName, posgreUser, Datas3[1], Datas3[3], Datas3[5], true))
+                        else if (!SQLManager.ExistColums(serverName, posgreUser, nameParts[1], nameParts[3], nameParts[5], true))
                         {
-                            LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1034, Datas3[3], $"{WithoutMessageID(Properties.M1038)}", Datas3[5], sqlFile)}");
+                            LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1034, nameParts[3], $"{WithoutMessageID(Properties.M1038)}", nameParts[5], sqlFile)}");
                             return false;
                         }
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1036, Datas3[3], $"{WithoutMessageID(Properties.M1038)}", sqlFile)}", ex);
+                        LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1036, nameParts[3], $"{WithoutMessageID(Properties.M1038)}", sqlFile)}", ex);
                         return false;
                     }
 
@@ -1627,23 +1627,23 @@ namespace DravoNor.AWRLupdate
                 {
                     try
                     {
-                        if (Datas3[2].Equals(DB_SCHEMA_CHANGE_CREATE, StringComparison.OrdinalIgnoreCase))
+                        if (nameParts[2].Equals(DB_SCHEMA_CHANGE_CREATE, StringComparison.OrdinalIgnoreCase))
                         {
-                            if (!SQLManager.ExistIndexs(serverName, posgreUser, Datas3[1], Datas3[3], Datas3[5], false))
+                            if (!SQLManager.ExistIndexs(serverName, posgreUser, nameParts[1], nameParts[3], nameParts[5], false))
                             {
-                                LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1033, Datas3[3], $"{WithoutMessageID(Properties.M1039)}", Datas3[5], sqlFile)}");
+                                LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1033, nameParts[3], $"{WithoutMessageID(Properties.M1039)}", nameParts[5], sqlFile)}");
                                 return false;
                             }
                         }
-                        else if (!SQLManager.ExistIndexs(serverName, posgreUser, Datas3[1], Datas3[3], Datas3[5], true))
+                        else if (!SQLManager.ExistIndexs(serverName, posgreUser, nameParts[1], nameParts[3], nameParts[5], true))
                         {
-                            LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1034, Datas3[3], $"{WithoutMessageID(Properties.M1039)}", Datas3[5], sqlFile)}");
+                            LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1034, nameParts[3], $"{WithoutMessageID(Properties.M1039)}", nameParts[5], sqlFile)}");
                             return false;
                         }
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1036, Datas3[3], $"{WithoutMessageID(Properties.M1039)}", sqlFile)}", ex);
+                        LogWriter.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", $"{string.Format(Properties.M1036, nameParts[3], $"{WithoutMessageID(Properties.M1039)}", sqlFile)}", ex);
                         return false;
                     }
                 }
