@@ -144,8 +144,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 // AuthorityId is the value the combo writes back to BusinessUserEntity.Authority.
                 // A new list is built on each read.
                 return new List<AuthorityEntity>() {
-                    new AuthorityEntity() { AuthorityId = 1, AuthorityName = Properties.Resources.EditBusinessUserWindow_BusinessManager },
-                    new AuthorityEntity() { AuthorityId = 0, AuthorityName = Properties.Resources.EditBusinessUserWindow_AuthorityNormal },
+                    new AuthorityEntity() { AuthorityId = BusinessUserEntity.Authority_BusinessManager, AuthorityName = Properties.Resources.EditBusinessUserWindow_BusinessManager },
+                    new AuthorityEntity() { AuthorityId = BusinessUserEntity.Authority_Normal, AuthorityName = Properties.Resources.EditBusinessUserWindow_AuthorityNormal },
                 };
             }
         }
@@ -271,7 +271,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
 
                 // ログインユーザーが一般ユーザーかつ、選択ユーザーが自分だけの場合、全選択のチェックボックスを無効にする
                 // ※ 自分だけなので、「全選択」が不要のため。選択ユーザーが自分だけの場合は、全削除もできないため。
-                if (LoginUserRole == 0 &&
+                if (LoginUserRole == UserEntity.Role_Normal &&
                     SelectedUserItems.Count == 1 &&
                     SelectedUserItems[0].UserId == LoginUserID)
                 {
@@ -877,7 +877,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                     itemChecked.IsEnabled = true;
 
                     //ログインユーザーが一般ユーザーかつチェック選択ユーザーが自分だけの場合
-                    if (LoginUserRole == 0 &&
+                    if (LoginUserRole == UserEntity.Role_Normal &&
                         SelectedUserItems.Count == 1 &&
                         SelectedUserItems[0].UserId == LoginUserID)
                     {
@@ -945,7 +945,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                     itemChecked.IsEnabled = true;
 
                     //ログインユーザーが一般ユーザーかつチェック選択ユーザーが自分だけの場合
-                    if (LoginUserRole == 0 &&
+                    if (LoginUserRole == UserEntity.Role_Normal &&
                         SelectedUserItems.Count == 1 &&
                         SelectedUserItems[0].UserId == LoginUserID)
                     {
