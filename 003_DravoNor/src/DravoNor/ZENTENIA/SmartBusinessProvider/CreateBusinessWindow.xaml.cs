@@ -333,9 +333,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 {
                     // OK is enabled once both fields are non-empty. A name made only of spaces
                     // passes here, but ValidateInputData rejects it after trimming.
-                    bool result = !string.IsNullOrEmpty(BusinessName) &&
+                    return !string.IsNullOrEmpty(BusinessName) &&
                         !string.IsNullOrEmpty(FilePath);
-                    return result;
                 });
                 return onOK;
             }

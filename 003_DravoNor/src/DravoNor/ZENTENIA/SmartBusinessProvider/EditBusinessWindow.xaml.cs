@@ -104,7 +104,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                     if (!this.RegistData())
                         return;
 
-                    ((BusinessEntity)this.business).Copy(ref this.original);
+                    this.business.Copy(ref this.original);
 
                     // Any status other than Starting or Conducting is logged with the Finished
                     // label.
