@@ -1057,13 +1057,11 @@ namespace DravoNor.AWRLupdate
                         try
                         {
                             // The 17 key is tried first, and the 14 key only if that read throws.
-                            string pgv = RegistryManager.GetVersion(RegistryManager.REG_KEY_POSTGRESQL17);
-                            viewItem.OldVersion = pgv;
+                            viewItem.OldVersion = RegistryManager.GetVersion(RegistryManager.REG_KEY_POSTGRESQL17);
                         }
                         catch
                         {
-                            string pgv = RegistryManager.GetVersion(regKey);
-                            viewItem.OldVersion = pgv;
+                            viewItem.OldVersion = RegistryManager.GetVersion(regKey);
                         }
 
                     }
@@ -1677,7 +1675,6 @@ namespace DravoNor.AWRLupdate
             // written under backupPath.
             LogWriter.Debug($"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}", string.Format(Properties.M0010, threadId));
             bgWorker.ReportProgress(0, WithoutMessageID(Properties.M4005));
-            int process = this.progressBar.Value;
             try
             {
                 // サービスを停止
