@@ -25,8 +25,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         {
             // One query per call, and the context is disposed when it returns; an element with no
             // sub-elements gets an empty list, not null.
-            return InvokeAndDispose((NpgsqlControl<zenteniaEntities>.Func<NpgsqlControl<zenteniaEntities>.SqlParam<zenteniaEntities>, List<SubElementEntity>>)
-                (p =>
+            return InvokeAndDispose(
+                p =>
                 {
                     // Sorted by sub_element_order so callers can rely on list position matching
                     // display order.
@@ -41,7 +41,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                              Order = se.sub_element_order,
                              ElementId = se.element_id,
                          }).ToList();
-                }));
+                });
         }
 
         /// <summary>
@@ -70,8 +70,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// <returns>出力確認画面で表示するフォーム有無</returns>
         public bool HasOriginalOutputForm(int businessId)
         {
-            if (InvokeAndDispose((NpgsqlControl<zenteniaEntities>.Func<NpgsqlControl<zenteniaEntities>.SqlParam<zenteniaEntities>, bool>)
-                (p =>
+            if (InvokeAndDispose(
+                p =>
                 {
                     // The DefaultIfEmpty on the inner source plus the o != null filter makes this
                     // behave as an inner join: only forms that have a row in m_original_form are
@@ -87,7 +87,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                     // form exists.
                     return catchList != null && catchList.Count > 0;
 
-                })) == true)
+                }) == true)
             {
                 // Both branches only mirror the query result; the answer is whether the business
                 // has any original form, of any type.
@@ -106,8 +106,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// <returns>印刷物の出力画面で表示するフォーム有無</returns>
         public bool HasOriginalInsertPrintForm(int businessId)
         {
-            if (InvokeAndDispose((NpgsqlControl<zenteniaEntities>.Func<NpgsqlControl<zenteniaEntities>.SqlParam<zenteniaEntities>, bool>)
-                (p =>
+            if (InvokeAndDispose(
+                p =>
                 {
                     // Same join as HasOriginalOutputForm, narrowed to original forms whose
                     // form_type is the insert-print type.
@@ -121,7 +121,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
 
                     return catchList != null && catchList.Count > 0;
 
-                })) == true)
+                }) == true)
             {
                 return true;
             }
@@ -149,8 +149,8 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         {
             // An outputId of zero or less loads every output setting of the business; a positive
             // one loads at most that setting, still limited to businessId.
-            return InvokeAndDispose((NpgsqlControl<zenteniaEntities>.Func<NpgsqlControl<zenteniaEntities>.SqlParam<zenteniaEntities>, List<OutputSettingEntity>>)
-                (p =>
+            return InvokeAndDispose(
+                p =>
                 {
                     // 出力IDで指定された出力設定を取得する
                     // ※出力IDを指定しない場合は業務の出力設定すべてを取得する
@@ -224,7 +224,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                     // Returns an empty list when the business has no matching settings.
                     return outputSettingList;
 
-                }));
+                });
         }
 
         #endregion
