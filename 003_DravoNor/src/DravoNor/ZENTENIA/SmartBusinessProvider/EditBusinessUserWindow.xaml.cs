@@ -462,14 +462,14 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                         //ICollectionViewLiveShapingへはキャストできない場合があるためその場合はRefresh
                         if ((view as ICollectionViewLiveShaping) != null)
                         {
-                            ICollectionViewLiveShaping view2 = view as ICollectionViewLiveShaping;
+                            ICollectionViewLiveShaping viewLive = view as ICollectionViewLiveShaping;
                             // Live sorting re-sorts rows when the sorted property changes later,
                             // such as an authority picked in the combo. Without it the view is
                             // refreshed once.
-                            if (view2.CanChangeLiveSorting)
+                            if (viewLive.CanChangeLiveSorting)
                             {
-                                view2.LiveSortingProperties.Add(h as string);
-                                view2.IsLiveSorting = true;
+                                viewLive.LiveSortingProperties.Add(h as string);
+                                viewLive.IsLiveSorting = true;
                                 return;
                             }
                         }
@@ -609,11 +609,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                         //ICollectionViewLiveShapingへはキャストできない場合があるためその場合はRefresh
                         if ((view as ICollectionViewLiveShaping) != null)
                         {
-                            ICollectionViewLiveShaping view2 = view as ICollectionViewLiveShaping;
-                            if (view2.CanChangeLiveSorting)
+                            ICollectionViewLiveShaping viewLive = view as ICollectionViewLiveShaping;
+                            if (viewLive.CanChangeLiveSorting)
                             {
-                                view2.LiveSortingProperties.Add(h as string);
-                                view2.IsLiveSorting = true;
+                                viewLive.LiveSortingProperties.Add(h as string);
+                                viewLive.IsLiveSorting = true;
                                 return;
                             }
                         }
