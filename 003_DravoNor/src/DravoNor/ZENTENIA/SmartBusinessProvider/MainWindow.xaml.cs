@@ -561,7 +561,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
         {
             get
             {
-                onAddCsv = onAddCsv ?? new RelayCommand(a =>
+                onAddCsv = onAddCsv ?? new RelayCommand(_ =>
                 {
                     if (!App.GetCurrent().CheckBusinessAuthority(this, SelectedBusiness.Id))
                     {
