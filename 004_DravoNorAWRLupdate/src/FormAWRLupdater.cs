@@ -1415,8 +1415,8 @@ namespace DravoNor.AWRLupdate
                     string xuxPath = RegistryManager.GetWebRegistrationServiceInstallPath();
                     string xuxBakPath = Path.Combine(backupPath, Properties.ProductName_WebRegistrationService);
                     // Two calls, one for each xux folder of this product.
-                    UpdateManager.BackupProgramFileXUX(wrsPath, xuxPath, xuxBakPath, @"Device\xux", ref backupFiles);
-                    UpdateManager.BackupProgramFileXUX(wrsPath, xuxPath, xuxBakPath, @"Web\xux", ref backupFiles);
+                    UpdateManager.BackupProgramFileXUX(wrsPath, xuxPath, xuxBakPath, UpdateManager.PATH_WEBREGISTRATIONSERVICE_DEVICE_XUX, ref backupFiles);
+                    UpdateManager.BackupProgramFileXUX(wrsPath, xuxPath, xuxBakPath, UpdateManager.PATH_WEBREGISTRATIONSERVICE_WEB_XUX, ref backupFiles);
 
                     // 新規追加ファイルの削除
                     UpdateManager.DeleteOldFiles(xuxPath, xuxBakPath, UpdateManager.filesToDelete, ref backupFiles);
@@ -1454,7 +1454,7 @@ namespace DravoNor.AWRLupdate
                     string opInstallPath = Path.Combine(RegistryManager.GetRecordOperatorInstallPath(), Properties.DirName_Operator);
 
                     // アップデートファイルのプログラムファイルを探し回って、プログラムファイル以下の*.xuxを保存する（バージョンアップ前にWRRのプログラムを全て帰る必要がある）
-                    UpdateManager.BackupProgramFileXUX(opUpdatePath, opInstallPath, opBakPath, @"RecordOperator\xux", ref backupFiles);
+                    UpdateManager.BackupProgramFileXUX(opUpdatePath, opInstallPath, opBakPath, UpdateManager.PATH_RECORDOPERATOR_XUX, ref backupFiles);
 
                     UpdateManager.DeleteOldFiles(opInstallPath, opBakPath, UpdateManager.filesToDelete, ref backupFiles);
 
