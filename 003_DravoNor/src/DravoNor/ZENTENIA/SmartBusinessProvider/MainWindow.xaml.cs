@@ -1758,7 +1758,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 {
                     // Business id 0 is passed for user editing. How that value is interpreted is
                     // up to CheckBusinessAuthority.
-                    if (!App.GetCurrent().CheckBusinessAuthority(this, 0))
+                    if (!App.GetCurrent().CheckBusinessAuthority(this, (int)BusinessAuthority.ManageDB))
                     {
                         return;
                     }
