@@ -42,16 +42,14 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
             }
 
             // バイト型配列
-            Byte[] array = new Byte[readSize]; //バッファ配列
+            Byte[] buffer = new Byte[readSize]; //バッファ配列
 
             // ストリームから配列に設定
-            stream.Read(array, 0, readSize);
-
-            Byte[] firstArray = array;
+            stream.Read(buffer, 0, readSize);
 
             // Each call gets its own new array sized to the chunk, so the callback may keep the
             // array it is given.
-            readBinary(firstArray);
+            readBinary(buffer);
 
             // ストリームの大きさ - 読み込み済みのバイト数分ループ
             for (; Convert.ToInt32(stream.Length) - readSize > 0; readSize += bufsize)
@@ -74,14 +72,12 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 }
 
                 // バッファサイズ指定
-                array = new Byte[readCountSize]; //バッファ配列
+                buffer = new Byte[readCountSize]; //バッファ配列
 
                 // ストリームから配列に設定
-                stream.Read(array, 0, readCountSize);
+                stream.Read(buffer, 0, readCountSize);
 
-                Byte[] secondArray = array;
-
-                readBinary(secondArray);
+                readBinary(buffer);
             }
 
             // Steremを閉じる
