@@ -24,23 +24,23 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         private void DeleteForm(zenteniaEntities ctx, int formId)
         {
             // 表示項目 : EF
-            List<m_display_item> list1 = ctx.m_display_item.Where(d => d.form_id == formId).ToList();
+            List<m_display_item> displayItems = ctx.m_display_item.Where(d => d.form_id == formId).ToList();
             // Display entries and unknown forms for the form are removed first. An empty list
             // skips the save.
-            if (list1 != null && list1.Count > 0) {
-                ctx.m_display_item.RemoveRange(list1);
+            if (displayItems != null && displayItems.Count > 0) {
+                ctx.m_display_item.RemoveRange(displayItems);
                 ctx.SaveChanges();
             }
 
             // 未知帳票 : EF
-            List<t_unknown_form> list2 = ctx.t_unknown_form.Where(u => u.form_id == formId).ToList();
-            if (list2 != null && list2.Count > 0) {
-                ctx.t_unknown_form.RemoveRange(list2);
+            List<t_unknown_form> unknownForms = ctx.t_unknown_form.Where(u => u.form_id == formId).ToList();
+            if (unknownForms != null && unknownForms.Count > 0) {
+                ctx.t_unknown_form.RemoveRange(unknownForms);
                 ctx.SaveChanges();
             }
 
             // 帳票ページ : EF
-            var list3 = from page in ctx.m_form_page
+            var pages = from page in ctx.m_form_page
                         join o in ctx.m_original_form.DefaultIfEmpty()
                         on page.form_original_id equals o.form_original_id
                         where o.form_id == formId
@@ -51,17 +51,15 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
             // Each page's links, placed links and QR code elements are removed before the page
             // itself. Dependants go first so that rows still referenced by others are never
             // deleted first.
-            foreach (var result3 in list3.ToList()) {
-                m_form_page pageDB = result3.page;
+            foreach (var row in pages.ToList()) {
+                m_form_page pageDB = row.page;
 
                 // リンクセット : EF
-                foreach (var result4 in ctx.m_link.Where(l => l.form_page_id == pageDB.form_page_id).ToList()) {
-                    m_link linkDB = result4;
-
+                foreach (m_link linkDB in ctx.m_link.Where(l => l.form_page_id == pageDB.form_page_id).ToList()) {
                     // 配置リンク : EF
-                    List<m_insert_link> list4 = ctx.m_insert_link.Where(i => i.link_id == linkDB.link_id).ToList();
-                    if (list4 != null && list4.Count > 0) {
-                        ctx.m_insert_link.RemoveRange(list4);
+                    List<m_insert_link> insertLinks = ctx.m_insert_link.Where(i => i.link_id == linkDB.link_id).ToList();
+                    if (insertLinks != null && insertLinks.Count > 0) {
+                        ctx.m_insert_link.RemoveRange(insertLinks);
                         ctx.SaveChanges();
                     }
 
@@ -83,11 +81,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
             }
 
             // 原紙帳票 : EF
-            List<m_original_form> list5 = ctx.m_original_form.Where(o => o.form_id == formId).ToList();
+            List<m_original_form> originals = ctx.m_original_form.Where(o => o.form_id == formId).ToList();
             // Original forms go last, after the pages that refer to them through form_original_id
             // have been removed.
-            if (list5 != null && list5.Count > 0) {
-                ctx.m_original_form.RemoveRange(list5);
+            if (originals != null && originals.Count > 0) {
+                ctx.m_original_form.RemoveRange(originals);
                 ctx.SaveChanges();
             }
         }
@@ -103,8 +101,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
             List<int> recordIdList = ctx.t_business_record.Where(r => r.business_id == form.BusinessId).Select(r => r.business_record_id).ToList();
 
             // 帳票に紐づく帳票項目 : EF
-            foreach (var result in ctx.m_display_item.Where(r => r.business_id == form.BusinessId).Where(r => r.form_id == form.Id).Where(r => r.display_item_type == DisplayItemTypeEntity.ActionType_InsertPrint || r.display_item_type == DisplayItemTypeEntity.ActionType_Scan || r.display_item_type == DisplayItemTypeEntity.ActionType_Confirm).ToList()) {
-                m_display_item item = result;
+            foreach (m_display_item item in ctx.m_display_item.Where(r => r.business_id == form.BusinessId).Where(r => r.form_id == form.Id).Where(r => r.display_item_type == DisplayItemTypeEntity.ActionType_InsertPrint || r.display_item_type == DisplayItemTypeEntity.ActionType_Scan || r.display_item_type == DisplayItemTypeEntity.ActionType_Confirm).ToList()) {
                 var itemType = ctx.m_display_item_type.Where(a => a.display_item_type == item.display_item_type).FirstOrDefault();
                 // Only insert-print, scan and confirm entries are renamed, using the form short
                 // name and the type name. This assumes every entry's type exists in
@@ -275,15 +272,15 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         {
             List<int> list = new List<int>();
 
-            using (DbCommand command1 = ctx.Database.Connection.CreateCommand()) {
+            using (DbCommand command = ctx.Database.Connection.CreateCommand()) {
                 // Raw SQL on the context's connection with a named Npgsql parameter. It returns
                 // the element_image values for the sub element, or an empty list when none exist.
-                command1.CommandText = "SELECT element_image FROM t_element_image WHERE sub_element_id = :sub_element_id";
-                command1.Parameters.Add(new NpgsqlParameter("sub_element_id", sub_element_id));
-                using (DbDataReader rd1 = command1.ExecuteReader()) {
-                    if (rd1 != null) {
-                        while (rd1.Read()) {
-                            list.Add(Convert.ToInt32(rd1["element_image"]));
+                command.CommandText = "SELECT element_image FROM t_element_image WHERE sub_element_id = :sub_element_id";
+                command.Parameters.Add(new NpgsqlParameter("sub_element_id", sub_element_id));
+                using (DbDataReader reader = command.ExecuteReader()) {
+                    if (reader != null) {
+                        while (reader.Read()) {
+                            list.Add(Convert.ToInt32(reader["element_image"]));
                         }
                     }
                 }
