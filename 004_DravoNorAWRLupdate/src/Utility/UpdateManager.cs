@@ -108,7 +108,7 @@ namespace DravoNor.AWRLupdate.Utility
 
                 // Update files are collected with full paths at any depth, in no set order. A
                 // missing folder throws.
-                foreach (string file in System.IO.Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                 {
                     ret.Add(file);
                 }
@@ -140,19 +140,19 @@ namespace DravoNor.AWRLupdate.Utility
                 string destDir = Path.GetDirectoryName(destFile);
 
                 // バックアップ先フォルダの生成
-                if (!System.IO.Directory.Exists(destDir))
+                if (!Directory.Exists(destDir))
                 {
-                    System.IO.Directory.CreateDirectory(destDir);
+                    Directory.CreateDirectory(destDir);
                 }
 
                 // バックアップ先ファイルチェック(同名ファイル存在 削除)
-                if (System.IO.File.Exists(destFile))
+                if (File.Exists(destFile))
                 {
-                    System.IO.File.Delete(destFile);
+                    File.Delete(destFile);
                 }
 
                 // バックアップ処理
-                System.IO.File.Copy(srcFile, destFile);
+                File.Copy(srcFile, destFile);
             }
             finally
             {
@@ -1112,7 +1112,7 @@ namespace DravoNor.AWRLupdate.Utility
                         // fails on a read-only target.
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
                             formDataEntryFileInfo.IsReadOnly = false;
                         }
                         // destPath is worked out twice, here and inside UpdateProgramFile, with
@@ -1156,7 +1156,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo fileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo fileInfo = new FileInfo(destPath);
                             fileInfo.IsReadOnly = false;
                         }
 
@@ -1198,7 +1198,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
                             formDataEntryFileInfo.IsReadOnly = false;
                         }
 
@@ -1240,7 +1240,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
                             formDataEntryFileInfo.IsReadOnly = false;
                         }
 
@@ -1277,7 +1277,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
                             formDataEntryFileInfo.IsReadOnly = false;
                         }
 
@@ -1320,7 +1320,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
                             formDataEntryFileInfo.IsReadOnly = false;
                         }
 
@@ -1357,7 +1357,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
                             formDataEntryFileInfo.IsReadOnly = false;
                         }
 
@@ -1394,7 +1394,7 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new System.IO.FileInfo(destPath);
+                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
                             formDataEntryFileInfo.IsReadOnly = false;
                         }
 
@@ -1434,7 +1434,7 @@ namespace DravoNor.AWRLupdate.Utility
                     try
                     {
                         // ファイルコピー
-                        System.IO.File.Copy(srcPath, destPath, true);
+                        File.Copy(srcPath, destPath, true);
                     }
                     catch (IOException ex) when (Regex.IsMatch(Path.GetFileName(destPath), XUX_NBFONT_PATTERN, RegexOptions.IgnoreCase))
                     {
