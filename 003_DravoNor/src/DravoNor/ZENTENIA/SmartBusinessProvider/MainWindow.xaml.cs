@@ -120,8 +120,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider
                 {
                     // Confirmation is asked only while a user is logged in. Closing after a
                     // cancelled login skips it.
-                    bool r = MyMessage.ShowConfirmMessage(Properties.Resources.MainWnd_CloseTitle, string.Format(Properties.Resources.ConfirmMainWnd_Exit, Properties.Resources.ToolName), this);
-                    e.Cancel = !r;
+                    e.Cancel = !MyMessage.ShowConfirmMessage(Properties.Resources.MainWnd_CloseTitle, string.Format(Properties.Resources.ConfirmMainWnd_Exit, Properties.Resources.ToolName), this);
                 }
 
                 if (! e.Cancel)
