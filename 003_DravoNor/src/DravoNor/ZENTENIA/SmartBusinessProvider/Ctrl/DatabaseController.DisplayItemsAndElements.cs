@@ -224,7 +224,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                         // Selection items store the choice text in each record's data row. Other
                         // types start with an empty string. All status flags start at 0.
                         t_data.element_data = element.Type == ElementEntity.Type_Selection ? subElement.Name : string.Empty;
-                        t_data.select_status = 0;
+                        t_data.select_status = ElementDataEntity.SelectStatus_Off;
                         t_data.defect_status = 0;
                         t_data.confirm_correct_status = 0;
                         tList.Add(t_data);
@@ -249,7 +249,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 item.select_order = element.Order;
                 // A new item always gets display order 0 and selection order equal to its element
                 // order.
-                item.display_order = 0;
+                item.display_order = DisplayItemEntity.DisplayOrder_NoDisplay;
                 item.display_name = element.Name;
 
                 // 登録 : EF
