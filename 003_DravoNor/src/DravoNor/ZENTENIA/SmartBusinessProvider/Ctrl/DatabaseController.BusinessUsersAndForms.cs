@@ -266,11 +266,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 cm.Parameters.Add(new Npgsql.NpgsqlParameter("original_image", original_image));
 
                 // RETURNING gives one row. If no row came back, result would stay 0.
-                using (DbDataReader result2 = cm.ExecuteReader())
+                using (DbDataReader reader = cm.ExecuteReader())
                 {
-                    while (result2.Read())
+                    while (reader.Read())
                     {
-                        result = Convert.ToInt32(result2["form_original_id"]);
+                        result = Convert.ToInt32(reader["form_original_id"]);
                     }
                 }
             }
@@ -299,11 +299,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 cm.Parameters.Add(new Npgsql.NpgsqlParameter("page_number", formPage.page_number));
                 cm.Parameters.Add(new Npgsql.NpgsqlParameter("page_image", page_image));
 
-                using (DbDataReader result2 = cm.ExecuteReader())
+                using (DbDataReader reader = cm.ExecuteReader())
                 {
-                    while (result2.Read())
+                    while (reader.Read())
                     {
-                        result = Convert.ToInt32(result2["form_page_id"]);
+                        result = Convert.ToInt32(reader["form_page_id"]);
                     }
                 }
             }
