@@ -190,7 +190,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// <returns>削除したID一覧</returns>
         internal List<int> DeleteRecord(int businessId)
         {
-            List<int> result = DBAccess<List<int>>((SqlParam<zenteniaEntities> p) =>
+            List<int> result = DBAccess((SqlParam<zenteniaEntities> p) =>
             {
                 using (var tran = p.Ctx.Database.BeginTransaction())
                 {
@@ -247,7 +247,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
 
                     #endregion
                     //DBから順序で並び変えた要素一覧を取得
-                    List<m_element> eleLst = p.Ctx.m_element.Where(e => e.business_id == businessId).OrderBy(e => e.element_order).ToList<m_element>();
+                    List<m_element> eleLst = p.Ctx.m_element.Where(e => e.business_id == businessId).OrderBy(e => e.element_order).ToList();
 
                     // Elements are matched to stored ones by position after both are sorted by
                     // order, so the i-th input element must carry the same name as the i-th stored
@@ -261,7 +261,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                         // the transaction is never committed.
                         if (eleDb == null || !eleDb.element_name.Equals(ee.val.Name))
                         {
-                            throw new System.FormatException();
+                            throw new FormatException();
                         }
 
                         //DBから順序で並び変えた副要素一覧を取得
@@ -274,7 +274,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                             var subelementDb = subeleLst[se.i];
                             if (subelementDb == null || !subelementDb.sub_element_name.Equals(se.val.Name))
                             {
-                                throw new System.FormatException();
+                                throw new FormatException();
                             }
                             //各エレメントクラスのelementIDとsubelementIDを更新する
                             dataList.Where((d) => { return d.ElementId == ee.val.Id && d.SubElementId == se.val.Id; }).ToList().ForEach((d) =>
