@@ -28,7 +28,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 ctx.SaveChanges();
                 // Each row is detached after saving, so the next FirstOrDefault in this loop reads
                 // fresh values from the database rather than the tracked copy.
-                ctx.Entry(eDB).State = System.Data.Entity.EntityState.Detached;
+                ctx.Entry(eDB).State = EntityState.Detached;
                 eDB = null;
                 #endregion
                 #region m_link
@@ -37,7 +37,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 {
                     lDB.link_name = e.Name;
                     ctx.SaveChanges();
-                    ctx.Entry(lDB).State = System.Data.Entity.EntityState.Detached;
+                    ctx.Entry(lDB).State = EntityState.Detached;
                 }
                 lDB = null;
                 #endregion
@@ -86,7 +86,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                             ctx.SaveChanges();
                             subElement.ElementId = e.Id;
                             subElement.Id       = seDBNew.sub_element_id;
-                            ctx.Entry(seDBNew).State = System.Data.Entity.EntityState.Detached;
+                            ctx.Entry(seDBNew).State = EntityState.Detached;
                             seDBNew = null;
                         }
                     }
@@ -101,14 +101,14 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                     m_sub_element seDB = ctx.m_sub_element.Where(se => se.element_id == e.Id).FirstOrDefault();
                     seDB.sub_element_name = e.Name;
                     ctx.SaveChanges();
-                    ctx.Entry(seDB).State = System.Data.Entity.EntityState.Detached;
+                    ctx.Entry(seDB).State = EntityState.Detached;
 
                     m_sub_link slDB = ctx.m_sub_link.Where(sl => sl.sub_element_id == seDB.sub_element_id).FirstOrDefault();
                     if (slDB != null)
                     {
                         slDB.sub_link_name = e.Name;
                         ctx.SaveChanges();
-                        ctx.Entry(slDB).State = System.Data.Entity.EntityState.Detached;
+                        ctx.Entry(slDB).State = EntityState.Detached;
                     }
 
                     seDB = null;
@@ -120,7 +120,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 diDB.select_order = e.Order;
                 diDB.display_name = e.Name;
                 ctx.SaveChanges();
-                ctx.Entry(diDB).State = System.Data.Entity.EntityState.Detached;
+                ctx.Entry(diDB).State = EntityState.Detached;
                 diDB = null;
                 #endregion
 
@@ -301,7 +301,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
             ctx.SaveChanges();
             // The row is detached so repeated calls in one context do not keep tracking earlier
             // inserts.
-            ctx.Entry(newOFS).State = System.Data.Entity.EntityState.Detached;
+            ctx.Entry(newOFS).State = EntityState.Detached;
             newOFS = null;
         }
         /// <summary>
