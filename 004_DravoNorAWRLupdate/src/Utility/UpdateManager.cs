@@ -1198,8 +1198,8 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
-                            formDataEntryFileInfo.IsReadOnly = false;
+                            FileInfo fileInfo = new FileInfo(destPath);
+                            fileInfo.IsReadOnly = false;
                         }
 
                         UpdateProgramFile(file, installPath);
@@ -1240,8 +1240,8 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
-                            formDataEntryFileInfo.IsReadOnly = false;
+                            FileInfo fileInfo = new FileInfo(destPath);
+                            fileInfo.IsReadOnly = false;
                         }
 
                         UpdateProgramFile(file, installPath);
@@ -1277,8 +1277,8 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
-                            formDataEntryFileInfo.IsReadOnly = false;
+                            FileInfo fileInfo = new FileInfo(destPath);
+                            fileInfo.IsReadOnly = false;
                         }
 
                         UpdateProgramFile(file, installPath);
@@ -1320,8 +1320,8 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
-                            formDataEntryFileInfo.IsReadOnly = false;
+                            FileInfo fileInfo = new FileInfo(destPath);
+                            fileInfo.IsReadOnly = false;
                         }
 
                         UpdateProgramFile(file, installPath);
@@ -1357,8 +1357,8 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
-                            formDataEntryFileInfo.IsReadOnly = false;
+                            FileInfo fileInfo = new FileInfo(destPath);
+                            fileInfo.IsReadOnly = false;
                         }
 
                         UpdateProgramFile(file, installPath);
@@ -1394,8 +1394,8 @@ namespace DravoNor.AWRLupdate.Utility
                         string destPath = Path.Combine(installPath, partPath);
                         if (File.Exists(destPath))
                         {
-                            FileInfo formDataEntryFileInfo = new FileInfo(destPath);
-                            formDataEntryFileInfo.IsReadOnly = false;
+                            FileInfo fileInfo = new FileInfo(destPath);
+                            fileInfo.IsReadOnly = false;
                         }
 
                         UpdateProgramFile(file, installPath);
