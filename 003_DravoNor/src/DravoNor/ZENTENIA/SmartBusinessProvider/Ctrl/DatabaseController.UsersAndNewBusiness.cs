@@ -107,17 +107,17 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         internal bool DiffDisplayItems(int businessId, List<DisplayItemEntity> list)
         {
             return DBAccess(p => {
-                List<int> ids1 = p.Ctx.m_display_item.Where(d => d.business_id == businessId).Select(d => d.display_item_id).ToList();
-                List<int> ids2 = list.Select(i => i.Id).ToList();
+                List<int> dbIds = p.Ctx.m_display_item.Where(d => d.business_id == businessId).Select(d => d.display_item_id).ToList();
+                List<int> listIds = list.Select(i => i.Id).ToList();
 
                 // True when the database has an id the caller's list lacks.
-                bool result1 = ids1.Where(id => !ids2.Contains(id)).Count() > 0;
+                bool missingInList = dbIds.Where(id => !listIds.Contains(id)).Count() > 0;
                 // True when the caller's list has an id the database lacks. Order and duplicates
                 // are ignored, so DB {1,2} against list {2,1,1} counts as no difference.
-                bool result2 = list.Where(item => !ids1.Contains(item.Id)).Select(item => item.Id).Count() > 0;
+                bool missingInDb = list.Where(item => !dbIds.Contains(item.Id)).Select(item => item.Id).Count() > 0;
 
                 // Any id missing on either side counts as a difference.
-                return result1 || result2;
+                return missingInList || missingInDb;
             }, null);
         }
 
