@@ -367,23 +367,23 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         {
             return DBAccess((p) =>
             {
-                int appleCouter;
+                int managerCount;
                 // businessID 0 means any business, so a manager right on any single business is
                 // enough; -1 matches no business and always returns false.
                 if (businessID == 0) 
                 {
-                    appleCouter = (from a in p.Ctx.t_business_authority
-                                   where a.user_id == userID && a.authority == BusinessUserEntity.Authority_BusinessManager
-                                   select a.business_id).Count();
+                    managerCount = (from a in p.Ctx.t_business_authority
+                                    where a.user_id == userID && a.authority == BusinessUserEntity.Authority_BusinessManager
+                                    select a.business_id).Count();
                 }
                 else 
                 {
-                    appleCouter = (from a in p.Ctx.t_business_authority
-                                   where a.business_id == businessID && a.user_id == userID && a.authority == BusinessUserEntity.Authority_BusinessManager
-                                   select a.business_id).Count();
+                    managerCount = (from a in p.Ctx.t_business_authority
+                                    where a.business_id == businessID && a.user_id == userID && a.authority == BusinessUserEntity.Authority_BusinessManager
+                                    select a.business_id).Count();
                 }
 
-                if (appleCouter == 0) return false;
+                if (managerCount == 0) return false;
                 return true;
             });
         }
