@@ -109,7 +109,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         {
             if (Lines == null)
             {
-                throw new System.InvalidOperationException();
+                throw new InvalidOperationException();
             }
 
             List<ElementEntity> rtn = new List<ElementEntity>();
@@ -237,8 +237,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                     try
                     {
                         //0以上の整数値でないとException
-                        int t = Convert.ToInt32(val.val);
-                        rtn[val.i].Type = t;
+                        rtn[val.i].Type = Convert.ToInt32(val.val);
                     }
                     catch (Exception)
                     {
@@ -430,7 +429,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         {
             if (Lines == null)
             {
-                throw new System.InvalidOperationException();
+                throw new InvalidOperationException();
             }
 
             List<RecordEntity> rtn = new List<RecordEntity>();
