@@ -363,14 +363,14 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// </summary>
         /// <param name="userID">ユーザー</param>
         /// <param name="businessID">業務ID　0→いずれかの業務。-1→該当無し</param>
-        internal bool IsBusinessAutority(string userID, int businessID = 0)
+        internal bool IsBusinessAutority(string userID, int businessID = businessID_NoSelected)
         {
             return DBAccess((p) =>
             {
                 int managerCount;
                 // businessID 0 means any business, so a manager right on any single business is
                 // enough; -1 matches no business and always returns false.
-                if (businessID == 0) 
+                if (businessID == businessID_NoSelected) 
                 {
                     managerCount = (from a in p.Ctx.t_business_authority
                                     where a.user_id == userID && a.authority == BusinessUserEntity.Authority_BusinessManager
