@@ -351,7 +351,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                         Id = sid--,
                         ElementId = rtn[element.i].Id,
                         Name = string.IsNullOrEmpty(element.val[0]) ? rtn[element.i].Name : element.val[0],
-                        Order = 1
+                        Order = SubElementEntity.Start_Order
                     });
                 }
             }
