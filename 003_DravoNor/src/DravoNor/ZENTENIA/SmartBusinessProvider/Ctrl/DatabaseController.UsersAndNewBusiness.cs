@@ -169,7 +169,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 List<OutputSettingEntity> result =
                     p.Ctx.m_output_setting.Where(o => o.output_id == outputId && o.business_id == businessId).ToList().Select(o =>
                     {
-                        OutputSettingEntity r = new OutputSettingEntity
+                        return new OutputSettingEntity
                         {
                             Id = o.output_setting_id,
                             BusinessId = o.business_id,
@@ -177,7 +177,6 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                             SettingValue = o.setting_value,
                             Ext = o.ext
                         };
-                        return r;
                     }).ToList();
                 return result;
             }, null);
