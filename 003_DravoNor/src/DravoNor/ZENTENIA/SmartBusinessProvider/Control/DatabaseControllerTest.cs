@@ -97,11 +97,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<UserEntity> p = wDBServer.GetUserList(role);
+				List<UserEntity> users = wDBServer.GetUserList(role);
 
 				// Pass requires at least one row; an empty list counts as a failure just like null
 				// or an exception.
-				if ((p != null) && (p.Count > 0))
+				if ((users != null) && (users.Count > 0))
 				{
 					return true;
 				}
@@ -128,9 +128,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<BusinessEntity> p = wDBServer.GetBusinessList(role, userId);
+				List<BusinessEntity> businesses = wDBServer.GetBusinessList(role, userId);
 
-				if ((p != null) && (p.Count > 0))
+				if ((businesses != null) && (businesses.Count > 0))
 				{
 					return true;
 				}
@@ -156,9 +156,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<ElementEntity> p = wDBServer.GetElementList(businessId);
+				List<ElementEntity> elements = wDBServer.GetElementList(businessId);
 
-				if ((p != null) && (p.Count > 0))
+				if ((elements != null) && (elements.Count > 0))
 				{
 					return true;
 				}
@@ -185,9 +185,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<RecordEntity> p = wDBServer.GetRecordList(businessId,recordIdList);
+				List<RecordEntity> records = wDBServer.GetRecordList(businessId,recordIdList);
 
-				if ((p != null) && (p.Count > 0))
+				if ((records != null) && (records.Count > 0))
 				{
 					return true;
 				}
@@ -213,9 +213,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<int> p = wDBServer.GetRecordIds(elementIds);
+				List<int> recordIds = wDBServer.GetRecordIds(elementIds);
 
-				if ((p != null) && (p.Count > 0))
+				if ((recordIds != null) && (recordIds.Count > 0))
 				{
 					return true;
 				}
@@ -241,7 +241,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 			try
 			{
 				// Only the absence of an exception is checked; any count, including zero, passes.
-				int p = wDBServer.GetRecordCount();
+				int count = wDBServer.GetRecordCount();
 
 				return true;
 			}
@@ -262,7 +262,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 			try
 			{
 				// As with the count, any returned maximum passes and only an exception fails.
-				int p = wDBServer.GetRecordMax();
+				int max = wDBServer.GetRecordMax();
 
 				return true;
 			}
@@ -282,9 +282,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<FormEntity> p = wDBServer.GetFormList(businessId);
+				List<FormEntity> forms = wDBServer.GetFormList(businessId);
 
-				if ((p != null) && (p.Count > 0))
+				if ((forms != null) && (forms.Count > 0))
 				{
 					return true;
 				}
@@ -309,9 +309,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				OriginalFormEntity p = wDBServer.GetOriginalForm(formId);
+				OriginalFormEntity original = wDBServer.GetOriginalForm(formId);
 
-				if (p != null)
+				if (original != null)
 				{
 					return true;
 				}
@@ -339,9 +339,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 			{
 				// The controller's answer is returned as is, so false here means either "not
 				// inserted" or an exception.
-				bool p = wDBServer.IsInsertPrintSetting(formId);
-
-				return p;
+				return wDBServer.IsInsertPrintSetting(formId);
 			}
 			catch (Exception)
 			{
@@ -360,9 +358,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<DisplayItemEntity> p = wDBServer.GetDisplayItem(businessId);
+				List<DisplayItemEntity> displayItems = wDBServer.GetDisplayItem(businessId);
 
-				if ((p != null) && (p.Count > 0))
+				if ((displayItems != null) && (displayItems.Count > 0))
 				{
 					return true;
 				}
@@ -390,9 +388,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 			try
 			{
 				// False can mean the controller reported false or that the comparison threw.
-				bool p = wDBServer.DiffDisplayItems(businessId,list);
-
-				return p;
+				return wDBServer.DiffDisplayItems(businessId,list);
 			}
 			catch (Exception)
 			{
@@ -411,9 +407,9 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Control
 
 			try
 			{
-				List<SubElementEntity> p = wDBServer.GetSubElement(elementId);
+				List<SubElementEntity> subElements = wDBServer.GetSubElement(elementId);
 
-				if ((p != null) && (p.Count > 0))
+				if ((subElements != null) && (subElements.Count > 0))
 				{
 					return true;
 				}
