@@ -27,7 +27,7 @@ namespace DravoNor.ZENTENIA.Util
 			}
 
 			// Every line becomes an entry, including blank lines and any surrounding spaces.
-			printerList = File.ReadAllLines( path, Encoding.UTF8).ToList<string>();
+			printerList = File.ReadAllLines( path, Encoding.UTF8).ToList();
 
 			return printerList;
 		}
