@@ -341,7 +341,7 @@ namespace DravoNor.ZENTENIA.Util
 
                 for (int j = 0; j < connStrArray.Length; j++)
                 {
-                    bool flag = false;
+                    bool decrypted = false;
                     int index = connStrArray[j].IndexOf('=');
                     string keyName = null;
 
@@ -377,14 +377,14 @@ namespace DravoNor.ZENTENIA.Util
 
                                 sb.Append(keyName + "=" + decryptedValue);
                                 sb.Append(SEPARATOR);
-                                flag = true;
+                                decrypted = true;
                                 break;
                             }
                         }
                     }
 
                     //暗号化対象で無い場合はスルー 
-                    if (flag == false && tmpConectStr != "")
+                    if (decrypted == false && tmpConectStr != "")
                     {
                         //そのまま使用
                         sb.Append(connStrArray[j]);
@@ -448,7 +448,7 @@ namespace DravoNor.ZENTENIA.Util
                 StringBuilder sb = new StringBuilder();
                 for (int j = 0; j < keywords.Length; j++)
                 {
-                    bool flag = false;
+                    bool replaced = false;
 
                     // The same part is parsed once per key in updateList; a part without '=' is
                     // kept as is.
@@ -465,13 +465,13 @@ namespace DravoNor.ZENTENIA.Util
                                 // updateList.
                                 sb.Append(keyName + "=" + dic[keyName]);
                                 sb.Append(SEPARATOR);
-                                flag = true;
+                                replaced = true;
                                 break;
                             }
                         }
                     }
 
-                    if (flag == false)
+                    if (replaced == false)
                     {
                         //変更対象で無い場合はそのまま入力で使用
                         sb.Append(keywords[j]);
