@@ -103,11 +103,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Model {
                 // The package must be registered before the XpsDocument is built from its URI.
                 PackageStore.AddPackage(_uri, p);
 
-                XpsDocument x = new XpsDocument(p, CompressionOption.NotCompressed, _uri.AbsoluteUri);
-                FixedDocumentSequence dseq = x.GetFixedDocumentSequence();
+                XpsDocument doc = new XpsDocument(p, CompressionOption.NotCompressed, _uri.AbsoluteUri);
+                FixedDocumentSequence dseq = doc.GetFixedDocumentSequence();
                 // Doc is assigned only after the sequence is read. If reading fails, Doc stays
                 // null after the Clear above.
-                Doc = x;
+                Doc = doc;
                 OriginalPath = string.Empty;
 
             }
@@ -163,11 +163,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Model {
         /// <returns>ページの縦横サイズ</returns>
         public override Size GetPageSize(int page)
         {
-            BitmapImage fp;
-            Caches.TryGetValue(page, out fp);
+            BitmapImage image;
+            Caches.TryGetValue(page, out image);
 
             // Only pages already rendered by GetPageImage(int) have a size. Others give 0x0.
-            if (fp != null) return new Size(fp.Width, fp.Height);
+            if (image != null) return new Size(image.Width, image.Height);
             else return new Size(0,0); 
         }
 
