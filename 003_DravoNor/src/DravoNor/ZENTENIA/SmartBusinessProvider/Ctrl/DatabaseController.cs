@@ -244,7 +244,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// </summary>
         internal List<RecordEntity> GetRecordList(int businessId, List<int> recordIdList = null)
         {
-            var ret = DBAccess((p) =>
+            return DBAccess((p) =>
             {
                 string sql = "SELECT t0.record_id FROM dblink" +
                     "('" + SmartBusinessMainteConst.DB_CONNECTION_CONFIRM + "', " +
@@ -276,12 +276,11 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                 });
                 return stat2.ToList();
             });
-            return ret;
         }
 
         internal List<int> GetRecordIds(List<int> elementIds)
         {
-            var ret = DBAccess((p) => 
+            return DBAccess((p) => 
             {
                 var stat = from ed in p.Ctx.t_element_data
                            where (elementIds.Contains(ed.element_id))
@@ -290,7 +289,6 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 // elements hold data for it; an empty elementIds list returns an empty list.
                 return stat.Distinct().OrderBy(x => x).ToList();
             });
-            return ret;
         }
 
         /// <summary>
@@ -393,7 +391,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// </summary>
         internal bool IsConfigurationForm(int businessId)
         {
-            var r = DBAccess((p) =>
+            return DBAccess((p) =>
             {
                 // The {0} placeholder is sent as a query parameter by SqlQuery, not formatted into
                 // the text. The check is true only when the business has a form that owns an
@@ -402,7 +400,6 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                     " AND exists(select * from m_element me where me.proofing_type in (3,4) AND m_form.form_id = me.form_id AND me.business_id = m_form.business_id ) ) ";
                 return p.Ctx.Database.SqlQuery<bool>(sql, businessId).FirstOrDefault();
             });
-            return r;
         }
 
         /// <summary>
@@ -410,13 +407,12 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// </summary>
         internal bool IsRegistedForm(int businessId)
         {
-            var r = DBAccess((p) =>
+            return DBAccess((p) =>
             {
                 // True as soon as one record exists for the business.
                 string sql = "SELECT EXISTS(SELECT * FROM t_business_record WHERE business_id = {0})";
                 return p.Ctx.Database.SqlQuery<bool>(sql, businessId).FirstOrDefault();
             });
-            return r;
         }
 
         /// <summary>
@@ -424,14 +420,13 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// </summary>
         internal bool ExistForm(int formId)
         {
-            var r = DBAccess((p) =>
+            return DBAccess((p) =>
             {
                 // 帳票が存在するか確認
                 return (from f in p.Ctx.m_form
                             where f.form_id == formId
                             select f.form_id).Count() > 0;
             });
-            return r;
         }
 
         /// <summary>
@@ -439,11 +434,10 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
         /// </summary>
         internal List<FormEntity> GetFormList(int businessId)
         {
-            var r = DBAccess((p) =>
+            return DBAccess((p) =>
             {
                 return GetFormList(p.Ctx, businessId);
             });
-            return r;
         }
 
         /// <summary>
