@@ -165,7 +165,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                         "AS tbrf (business_id INTEGER, record_id INTEGER)";
                     var confirmed = p.Ctx.Database.SqlQuery<int>(sql).ToList().ToLookup((recordId) => recordId);
                     // Same as the branch above but across all users' records.
-                    var stat2 = p.Ctx.t_business_record
+                    var stat = p.Ctx.t_business_record
                                 .Select((r) => new { r.business_id, r.business_record_id })
                                 .ToList()
                                 .GroupBy((t) => t.business_id)
@@ -177,7 +177,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                         ConfirmedCount = g.Sum((x) => confirmed[x.business_record_id].Count())
                                     }
                                 );
-                    return ToBusinessList(p.Ctx, role, userId, stat2.ToList());
+                    return ToBusinessList(p.Ctx, role, userId, stat.ToList());
 
                 });
             }
@@ -260,7 +260,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                 }
                 // ToList runs the database query first, because the confirmed lookup lives in
                 // memory and cannot be translated to SQL.
-                var stat2 = stat.Where((r) => r.business_id == businessId)
+                var records = stat.Where((r) => r.business_id == businessId)
                                 .OrderBy((r) => r.business_record_id)
                                 .ToList()
                                 .Select((r) => new RecordEntity {
@@ -274,7 +274,7 @@ namespace DravoNor.ZENTENIA.SmartBusinessProvider.Ctrl
                                     UpdateDate = r.update_date,
                                     ConfirmedCount = confirmed[r.business_record_id].Count()
                                 });
-                return stat2.ToList();
+                return records.ToList();
             });
         }
 
